@@ -124,7 +124,7 @@ namespace ChaosCarnival
 
         // --- reflection helpers ---
 
-        public static T GetField<T>(object obj, string field)
+        public static T GetField<T>(this object obj, string field)
         {
             // Returns default(T) when the object is null, the field is missing, or its value is
             // not a T, so a missing field reads as false or 0.

@@ -226,7 +226,7 @@ namespace ChaosCarnival.Features
             if (tokenGO != null || tokenView == -1)
             {
                 if (tokenGO != null)
-                    Fx.Glow(tokenGO, TokenGold, intensity: 2.2f, duration: 4f, scale: 2.5f);
+                    Fx.Glow(tokenGO, TokenGold, 2.2f, 4f, 2.5f);
                 // The remembered ID is updated once the glow has been applied, or once the token
                 // ID is -1. While a spawned token's object has not been found yet, the ID stays
                 // stale, so the lookup and glow are retried every frame until the object appears.
