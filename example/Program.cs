@@ -28,7 +28,10 @@ public static class Program
         Chainloader.Start(typeof(REPOLib.Plugin).Assembly, typeof(ChaosCarnival.Plugin).Assembly);
         SteamManager.instance.SendSteamAuthTicket();
         if (args.Contains("--multiplayer")) Object.FindObjectOfType<NetworkConnect>().TryJoiningRoom();
+        // A second in the main menu, then the first level loads and runs its first frame.
+        Wait(1f);
         RunManager.instance.StartRun();
+        Engine.Step(FrameTime);
 
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -65,10 +68,7 @@ public static class Program
     {
         switch (w[0])
         {
-            case "wait":
-                int frames = (int)Math.Round(float.Parse(w[1], Inv) / FrameTime);
-                for (int i = 0; i < frames; i++) Engine.Step(FrameTime);
-                break;
+            case "wait": Wait(float.Parse(w[1], Inv)); break;
             case "next": RunManager.instance.ChangeLevel(true); break;
             case "look": Look(); break;
             case "hud":
@@ -139,6 +139,12 @@ public static class Program
             case "talk": Talk(Player(w[1])); break;
             default: Console.WriteLine($"? unknown command {w[0]}"); break;
         }
+    }
+
+    static void Wait(float seconds)
+    {
+        int frames = (int)Math.Round(seconds / FrameTime);
+        for (int i = 0; i < frames; i++) Engine.Step(FrameTime);
     }
 
     static PlayerAvatar Player(string name) =>

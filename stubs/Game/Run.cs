@@ -13,6 +13,7 @@ public class RunManager : MonoBehaviour
 {
     public static RunManager instance;
     public List<Level> levels = new List<Level>();
+    public Level levelMainMenu = new Level { name = "Level - Main Menu" };
     public Level levelCurrent;
     public int levelsCompleted;
 
@@ -26,6 +27,7 @@ public class RunManager : MonoBehaviour
         var kept = new GameObject("Game Managers");
         Object.DontDestroyOnLoad(kept);
         var run = kept.AddComponent<RunManager>();
+        run.levelCurrent = run.levelMainMenu;
         foreach (var n in new[] { "Level - Manor", "Level - Wizard", "Level - Arctic" }) run.levels.Add(new Level { name = n });
         kept.AddComponent<StatsManager>();
         kept.AddComponent<PunManager>();
