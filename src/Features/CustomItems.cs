@@ -166,6 +166,7 @@ namespace ChaosCarnival.Features
             // Instantiating the ScriptableObject gives a separate Item, so edits here leave the
             // vanilla healthpack untouched.
             Item clone = UnityEngine.Object.Instantiate(template);
+            clone.value = UnityEngine.Object.Instantiate(template.value);
             clone.name = "Item Jumper Cables";
             clone.itemName = JumperCablesName;
             // Cleared so the shop shows itemName instead of the template's localized healthpack
@@ -310,6 +311,7 @@ namespace ChaosCarnival.Features
                                           int priceMin, int priceMax)
         {
             Item clone = UnityEngine.Object.Instantiate(template);
+            clone.value = UnityEngine.Object.Instantiate(template.value);
             clone.name = soName;
             clone.itemName = itemName;
             clone.itemNameLocalized = null;
@@ -371,6 +373,7 @@ namespace ChaosCarnival.Features
             if (template == null) return;
 
             Item clone = UnityEngine.Object.Instantiate(template);
+            clone.value = UnityEngine.Object.Instantiate(template.value);
             clone.name = "Item Portal Gun";
             clone.itemName = PortalGunName;
             clone.itemNameLocalized = null;
