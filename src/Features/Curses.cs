@@ -940,7 +940,9 @@ namespace ChaosCarnival.Features
                     }
                 }
 
-                PlayerVoiceChat voice = player.GetComponentInChildren<PlayerVoiceChat>(true);
+                // Possession moves the voice object onto the item, out of the avatar's children, so
+                // the avatar's own reference finds it there.
+                PlayerVoiceChat voice = Fx.GetField<PlayerVoiceChat>(player, "voiceChat") ?? player.GetComponentInChildren<PlayerVoiceChat>(true);
                 // The voice object is put back on the avatar root whenever it is parented anywhere
                 // else. That also covers being parented to the possessed item.
                 if (voice != null && voice.transform.parent != player.transform)
