@@ -150,7 +150,7 @@ namespace ChaosCarnival
             // on to the other avatars.
             if (ls != null && ls.transform.position != Vector3.zero) return ls.transform.position;
             foreach (var p in Object.FindObjectsOfType<PlayerAvatar>())
-                if (p != null) return p.transform.position;
+                if (p != null && p != ls) return p.transform.position;
             var sp = Object.FindObjectOfType<SpawnPoint>();
             if (sp != null) return sp.transform.position;
             var gen = Object.FindObjectOfType<LevelGenerator>();
