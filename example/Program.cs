@@ -234,6 +234,7 @@ public static class Program
         }
         var rd = RoundDirector.instance;
         Console.WriteLine($"haul: ${rd.currentHaul} ({rd.dollarHaulList.Count} in the haul list) extraction {Object.FindObjectOfType<ExtractionPoint>().currentState}");
+        Console.WriteLine($"loot budget: ${ValuableDirector.instance.totalMaxValue.ToString("F0", Inv)}");
         var lights = Object.FindObjectsOfType<Light>();
         Console.WriteLine($"lights on: {lights.Count(l => l.enabled)} of {lights.Length}");
         Console.WriteLine("shop: " + string.Join(" | ", REPOLib.Modules.Items.AllItems.Select(i =>
