@@ -348,7 +348,7 @@ namespace ChaosCarnival.Features
 
             // When no cursed item exists, because none was picked or the item was destroyed, a
             // fresh roll runs every host tick. Each roll can pick a new item.
-            if (Net.State.CursedViewID == -1)
+            if (Net.State.CursedViewID == -1 || Net.FindViewObject(Net.State.CursedViewID) == null)
             {
                 if (Plugin.FeatureRoll())
                 {
