@@ -250,6 +250,11 @@ public static class Program
         if (gnomes != null) Console.WriteLine($"gnome director: {gnomes.currentState} target {(gnomes.playerTarget != null ? gnomes.playerTarget.playerName : "none")}");
         foreach (var go in Engine.SceneObjects())
             if (go.name.StartsWith("ChaosCarnival."))
-                Console.WriteLine($"carnival: {go.name} under {(go.transform.parent != null ? go.transform.parent.name : "(root)")}");
+            {
+                var light = go.GetComponent<Light>();
+                var material = go.GetComponent<Renderer>()?.sharedMaterial;
+                string tint = light != null ? $" {light.color}" : material != null ? $" {material.color}" : "";
+                Console.WriteLine($"carnival: {go.name} under {(go.transform.parent != null ? go.transform.parent.name : "(root)")}{tint}");
+            }
     }
 }
