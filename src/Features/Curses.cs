@@ -1140,7 +1140,7 @@ namespace ChaosCarnival.Features
             }
 
             // The possessed player's voice comes from the item, and talking wobbles it.
-            PlayerVoiceChat voice = possessed.GetComponentInChildren<PlayerVoiceChat>(true);
+            PlayerVoiceChat voice = Fx.GetField<PlayerVoiceChat>(possessed, "voiceChat") ?? possessed.GetComponentInChildren<PlayerVoiceChat>(true);
             if (voice == null)
             {
                 return;
