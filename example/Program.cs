@@ -223,6 +223,7 @@ public static class Program
             sb.Append($" pos {view.transform.position}");
             var rb = view.GetComponent<Rigidbody>();
             if (rb != null) sb.Append($" kinematic {On(rb.isKinematic)}");
+            if (rb != null && rb.angularVelocity.sqrMagnitude > 0f) sb.Append($" spinning {rb.angularVelocity}");
             var grab = view.GetComponent<PhysGrabObject>();
             if (grab != null && grab.playerGrabbing.Count > 0) sb.Append($" held by {string.Join(",", grab.playerGrabbing.Select(g => g.playerAvatar.playerName))}");
             if (grab != null && !grab.enabled) sb.Append(" not grabbable");
