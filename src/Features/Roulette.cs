@@ -276,7 +276,9 @@ namespace ChaosCarnival.Features
             // This guard is what stops the extraction path from starting a second spin after the
             // token has already been consumed.
             if (Net.State.TokenViewID == -1) return; // already consumed
-            // Token was in the haul — treat as extraction
+            // Only a token in the haul being extracted spins the wheel.
+            List<GameObject> haul = Fx.GetField<List<GameObject>>(RoundDirector.instance, "dollarHaulList");
+            if (haul == null || !haul.Contains(Net.FindViewObject(Net.State.TokenViewID))) return;
             HostOnTokenExtracted();
         }
 
