@@ -195,6 +195,14 @@ namespace ChaosCarnival.Features
                     light.enabled = false;
                     _disabledLights.Add(light);
                 }
+                // Loot glows: each valuable gets its own light, destroyed again on Restore.
+                foreach (var v in Object.FindObjectsOfType<ValuableObject>())
+                {
+                    var g = new GameObject("ChaosCarnival.LootGlow");
+                    g.transform.SetParent(v.transform, false);
+                    g.AddComponent<Light>().color = LootGlow;
+                    _lootLights.Add(g);
+                }
 
                 Plugin.Log.LogInfo($"[Blackout] Applied: {_disabledLights.Count} lights out, " +
                                    $"{_playerLights.Count} flickering player lights.");
