@@ -56,6 +56,8 @@ namespace ChaosCarnival.Features
 
             if (Net.State.BlackoutActive)
             {
+                // A blackout this timer did not start (the wheel's LIGHTS OUT) lasts the same.
+                if (_endTimer <= 0f) _endTimer = Plugin.CfgBlackoutDuration.Value;
                 _endTimer -= Time.deltaTime;
                 _huntTimer -= Time.deltaTime;
                 if (_huntTimer <= 0f)

@@ -608,8 +608,8 @@ namespace ChaosCarnival.Features
 
         private static void LightsOut()
         {
-            // The blackout flag is never cleared here. It stays set in the shared state until
-            // other code resets it.
+            // The blackout flag is never cleared here: Blackout.HostTick ends it after
+            // DurationSeconds, like a scheduled blackout.
             Net.State.BlackoutActive = true;
             Net.MarkDirty();
             Net.Broadcast("LIGHTS OUT! The carnival cuts the power. Loot glows; something hunts.", 7f);
