@@ -119,7 +119,7 @@ namespace ChaosCarnival.Features
                 int id = pv.ViewID;
                 // Skips valuables already used by the other events, so one view never carries two
                 // event states.
-                if (id == s.CursedViewID || id == s.LotteryViewID || id == s.ToiletViewID) continue;
+                if (id == s.CursedViewID || id == s.LotteryViewID || id == s.ToiletViewID || id == s.TokenViewID) continue;
                 // Skip if currently grabbed.
                 PhysGrabObject pg = pick.GetComponent<PhysGrabObject>();
                 if (pg != null && Fx.GetField<bool>(pg, "grabbed")) continue;
