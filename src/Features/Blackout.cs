@@ -56,6 +56,8 @@ namespace ChaosCarnival.Features
 
             if (Net.State.BlackoutActive)
             {
+                // A blackout this timer did not start (the wheel's LIGHTS OUT) lasts the same.
+                if (_endTimer <= 0f) _endTimer = Plugin.CfgBlackoutDuration.Value;
                 _endTimer -= Time.deltaTime;
                 _huntTimer -= Time.deltaTime;
                 if (_huntTimer <= 0f)
@@ -194,6 +196,14 @@ namespace ChaosCarnival.Features
                     }
                     light.enabled = false;
                     _disabledLights.Add(light);
+                }
+                // Loot glows: each valuable gets its own light, destroyed again on Restore.
+                foreach (var v in Object.FindObjectsOfType<ValuableObject>())
+                {
+                    var g = new GameObject("ChaosCarnival.LootGlow");
+                    g.transform.SetParent(v.transform, false);
+                    g.AddComponent<Light>().color = LootGlow;
+                    _lootLights.Add(g);
                 }
 
                 Plugin.Log.LogInfo($"[Blackout] Applied: {_disabledLights.Count} lights out, " +

@@ -276,7 +276,9 @@ namespace ChaosCarnival.Features
             // This guard is what stops the extraction path from starting a second spin after the
             // token has already been consumed.
             if (Net.State.TokenViewID == -1) return; // already consumed
-            // Token was in the haul — treat as extraction
+            // Only a token in the haul being extracted spins the wheel.
+            List<GameObject> haul = Fx.GetField<List<GameObject>>(RoundDirector.instance, "dollarHaulList");
+            if (haul == null || !haul.Contains(Net.FindViewObject(Net.State.TokenViewID))) return;
             HostOnTokenExtracted();
         }
 
@@ -606,8 +608,8 @@ namespace ChaosCarnival.Features
 
         private static void LightsOut()
         {
-            // The blackout flag is never cleared here. It stays set in the shared state until
-            // other code resets it.
+            // The blackout flag is never cleared here: Blackout.HostTick ends it after
+            // DurationSeconds, like a scheduled blackout.
             Net.State.BlackoutActive = true;
             Net.MarkDirty();
             Net.Broadcast("LIGHTS OUT! The carnival cuts the power. Loot glows; something hunts.", 7f);
