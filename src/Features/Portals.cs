@@ -243,8 +243,8 @@ namespace ChaosCarnival.Features
                             EntryBlue, "ChaosCarnival.PortalEntry");
                     }
 
-                    // Two-way cameras for complete pairs.
-                    if ((flags & 1) != 0 && (flags & 2) != 0)
+                    // Two-way cameras for complete pairs, while SeeThroughPortals is on.
+                    if ((flags & 1) != 0 && (flags & 2) != 0 && Plugin.CfgPortalView.Value)
                     {
                         string exitKey = viewID + ":exit";
                         string entryKey = viewID + ":entry";
