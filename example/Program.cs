@@ -41,7 +41,7 @@ public static class Program
             if (words.Count == 0) continue;
             Console.WriteLine("> " + string.Join(" ", words));
             try { Run(words); }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is ArgumentOutOfRangeException)
+            catch (Exception e)
             {
                 Console.WriteLine($"? {e.Message}");
             }

@@ -58,7 +58,7 @@ public class KlutzTests
         Assert.Contains($"| cosmetics {otherWorn}", lines.Single(l => l.StartsWith($"  {other} view")));
         Assert.Single(lines, l => l.Contains($"[Klutz] Nose scaled {scale} on {klutz} (\"Cosmetic Clown Nose(Clone)\")."));
         Assert.Contains("carnival: ChaosCarnival.NoseScaled under Cosmetic Clown Nose(Clone)", lines);
-        Assert.Equal(klutz == "Alice", lines.Contains("carnival: ChaosCarnival.FirstPersonNose under Main Camera"));
+        Assert.Equal(klutz == "Alice", lines.Any(l => l.StartsWith("carnival: ChaosCarnival.FirstPersonNose under Main Camera ")));
         Assert.Equal(2, lines.Count(l => l == "[Chat] Alice: Sorry.."));
     }
 

@@ -34,7 +34,7 @@ public class LotteryMeltdownTests
         Assert.NotEqual(v[0], v[1]);
         Assert.Contains($"> info {n}\n[ItemInfo] Lottery Amount ({Dollars(v[0])})\n", output);
         Assert.DoesNotContain("Lottery", Regex.Match(output, $"> info {other}\n.*").Value);
-        Assert.Contains($"carnival: ChaosCarnival.GlowLight under {name}\n", output);
+        Assert.Contains($"carnival: ChaosCarnival.GlowLight under {name} RGBA(1.00, 0.85, 0.10, 1.00)\n", output);
         Assert.Single(Regex.Matches(output, $"carnival: ChaosCarnival.CarnivalMusic under {Regex.Escape(name)}"));
         Assert.Equal($"[Lottery] Cashed out: {Dollars(v[2])}!", Regex.Matches(output, @"\[BigMessage\] .*(\[Lottery\].*)").Single().Groups[1].Value);
     }
@@ -81,7 +81,7 @@ public class LotteryMeltdownTests
         int[] v = Values(output, n);
         Assert.Equal(v[0] + Math.Min(v[0] / 2, 15000), v[1]);
         Assert.Matches($@"  view {n} .* pos \(1\.00, 1\.00, -1\.50\) kinematic yes", output);
-        Assert.Contains($"carnival: ChaosCarnival.GlowLight under {Regex.Match(output, $@"  view {n} (.*?) \$").Groups[1].Value}\n", output);
+        Assert.Contains($"carnival: ChaosCarnival.GlowLight under {Regex.Match(output, $@"  view {n} (.*?) \$").Groups[1].Value} RGBA(0.25, 0.55, 1.00, 1.00)\n", output);
         Assert.Contains($"[ItemInfo] Contraband — MELTING (${v[1]})", output);
         Assert.True(v[2] < v[1]);
         Assert.Equal(v[2], v[3]);

@@ -22,7 +22,7 @@ public class PortalTests
         Assert.Equal(new[] { "[Portal Gun] First portal placed (orange).",
             "[Portal Gun] Second portal placed (blue). This gun's portals are TWO-WAY, players only, and fade in 5 minutes." }, Said(output));
         Assert.Contains("lights on: 7 of 7\n", output);
-        Assert.Contains("carnival: ChaosCarnival.PortalExit under (root)\ncarnival: ChaosCarnival.PortalEntry under (root)\n", output);
+        Assert.Contains("carnival: ChaosCarnival.PortalExit under (root) RGBA(1.00, 0.55, 0.10, 1.00)\ncarnival: ChaosCarnival.PortalEntry under (root) RGBA(0.20, 0.55, 1.00, 1.00)\n", output);
         Assert.Contains("[Portal] Teleported local player and held item facing outward into room.", output);
         Assert.Contains("Alice view 5 health 100 dead no crawling no pos (1.00, 0.55, 10.10)", output);
     }

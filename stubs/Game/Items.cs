@@ -87,14 +87,11 @@ public class ItemGun : MonoBehaviour
     public Transform gunMuzzle;
     public bool batteryDrainFullBar;
     public int batteryDrainFullBars = 1;
-    public Vector3 lastShotEnd;
-    public int shots;
 
+    /// <summary>The bullet flies to the end point; the stand-in's level has nothing there to hit.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootBulletRPC(Vector3 _endPosition)
     {
-        lastShotEnd = _endPosition;
-        shots++;
     }
 }
 

@@ -41,7 +41,6 @@ namespace UnityEngine
         float _startedAt = -1f;
 
         public void Play() => _startedAt = Time.time;
-        public void Stop() => _startedAt = -1f;
 
         float Elapsed => (Time.time - _startedAt) * pitch;
 

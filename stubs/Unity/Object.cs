@@ -217,10 +217,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine) => throw new NotSupportedException("The engine stand-in runs no coroutines.");
     }
-
-    public sealed class Coroutine { }
 
     /// <summary>The engine's bookkeeping and frame loop.</summary>
     public static class Engine
