@@ -33,7 +33,12 @@ public static class Example
     }
 
     /// <summary>Starts the example with the arguments, types the commands and gives all it printed.</summary>
-    public static string Run(string commands, string config = "", params string[] args) => RunIn(Folder(config), commands, args);
+    public static string Run(string commands, string config = "", params string[] args)
+    {
+        string folder = Folder(config);
+        try { return RunIn(folder, commands, args); }
+        finally { Directory.Delete(folder, true); }
+    }
 
     public static string RunIn(string folder, string commands, params string[] args)
     {

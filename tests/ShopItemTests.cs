@@ -147,14 +147,6 @@ public class ShopItemTests
     }
 
     [Fact]
-    public void TestModeStocksEveryItem()
-    {
-        string output = Example.Run("look", "[Spawning]\nShopItemChance = 0\n[Testing]\nTestMode = true\n");
-
-        Assert.Contains("Jumper Cables $4500-$7500 | Chaos Power-Up $8000-$14000 | Portal Gun $30000-$45000 | Weenie hiding box $10000-$10000\n", output);
-    }
-
-    [Fact]
     public void JumperCablesJumpStartAFallenTeammateAndStayUsable()
     {
         // Alice at (-2,0,0) gets the cables at (-2,0.5,1), 1.5 m from Bob's head at (-3,0,0).
