@@ -157,9 +157,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null) =>
-            InstantiateRoomObject(prefabName, position, rotation, group, data);
-
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
             if (!InRoom)
