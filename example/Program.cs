@@ -205,6 +205,7 @@ public static class Program
             {
                 var pc = PlayerController.instance;
                 sb.Append($" | controller {pc.transform.position} velocity {pc.rb.velocity} energy {pc.EnergyCurrent.ToString("F1", Inv)}/{pc.EnergyStart.ToString("F0", Inv)} jumps {pc.JumpExtraCurrent}");
+                if (pc.GetComponentsInChildren<Renderer>().Any(r => !r.enabled)) sb.Append(" | controller hidden");
                 if (pc.speedOverrideUntil > now) sb.Append($" speed x{pc.speedOverride.ToString("F2", Inv)}");
                 if (pc.animationSpeedOverrideUntil > now) sb.Append($" animation x{pc.animationSpeedOverride.ToString("F2", Inv)}");
                 if (GameDirector.instance.CameraShake.until > now) sb.Append($" | camera shake {GameDirector.instance.CameraShake.strength.ToString(Inv)}");
@@ -237,7 +238,7 @@ public static class Program
         Console.WriteLine($"haul: ${rd.currentHaul} ({rd.dollarHaulList.Count} in the haul list) extraction {Object.FindObjectOfType<ExtractionPoint>().currentState}");
         Console.WriteLine($"loot budget: ${ValuableDirector.instance.totalMaxValue.ToString("F0", Inv)}");
         var lights = Object.FindObjectsOfType<Light>();
-        Console.WriteLine($"lights on: {lights.Count(l => l.enabled)} of {lights.Length}");
+        Console.WriteLine($"lights on: {lights.Count(l => l.enabled && l.intensity > 0f)} of {lights.Length}");
         Console.WriteLine("shop: " + string.Join(" | ", REPOLib.Modules.Items.AllItems.Select(i =>
             $"{i.itemName} ${i.value.valueMin}-${i.value.valueMax}{(i.disabled ? " (out of stock)" : "")}")));
         foreach (var e in Object.FindObjectsOfType<Enemy>())

@@ -19,7 +19,7 @@ public class BlackoutRouletteTests
     public void ABlackoutPutsTheSceneLightsOutFlickersThePlayersLightsGlowsTheLootSendsEnemiesAndRestoresAll()
     {
         string output = Example.Run("wait 29.8; look; wait 0.4; hud" + string.Concat(Enumerable.Repeat("; wait 0.3; look", 60)) + "; wait 3; look; wait 85; wait 6",
-            "[Testing]\nTestMode = true\n[Blackout Protocol]\nIntervalSeconds = 90\n[Cursed Item]\nEnabled = false\n[Meltdown Contraband]\nEnabled = false\n[Extraction Roulette]\nEnabled = false\n");
+            "[Testing]\nTestMode = true\n[Blackout Protocol]\nIntervalSeconds = 90\n[Meltdown Contraband]\nEnabled = false\n[Extraction Roulette]\nEnabled = false\n");
 
         var lights = Regex.Matches(output, @"lights on: (\d+) of (\d+)").Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))).ToArray();
         int n = lights[0].Item1;

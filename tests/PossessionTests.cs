@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 public class PossessionTests
@@ -80,6 +81,10 @@ public class PossessionTests
         Assert.Contains($"haul: {haul} ", output);
         string alice = Line(output, "Alice view");
         Assert.Equal(!freed, alice.Contains("body hidden"));
+        Assert.Equal(!freed, alice.Contains("controller hidden"));
+        // Every light possession put out (the flashlight at intensity 0, the Desk Lamp) is on again.
+        var lights = Regex.Match(output, @"lights on: (\d+) of (\d+)");
+        Assert.Equal(freed, lights.Groups[1].Value == lights.Groups[2].Value);
         Assert.Equal(freed, alice.TrimEnd().EndsWith("camera (1.00, 0.00, 0.00)"));
         Assert.Equal(!freed, output.Contains("[hud] ⏰ POSSESSION"));
     }

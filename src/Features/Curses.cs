@@ -94,6 +94,11 @@ namespace ChaosCarnival.Features
         public static float PossessionStartTime = 0f;
         private static int _lastPossessionMilestone = 300;
         private static GameObject _cursedValuableObj; // cached object for possession
+        // What possession switched off, so that its end brings each back as it was.
+        private static readonly Dictionary<Light, float> _possessionLights = new Dictionary<Light, float>();
+        private static readonly HashSet<Light> _possessionLightsOff = new HashSet<Light>();
+        private static readonly Dictionary<Renderer, UnityEngine.Rendering.ShadowCastingMode> _possessionRenderers = new Dictionary<Renderer, UnityEngine.Rendering.ShadowCastingMode>();
+        private static bool _possessionSeen;
         private static PlayerAvatar _lastMagnetHolder;
 
         /// <summary>Broadcasts a message to every client.</summary>
@@ -753,10 +758,15 @@ namespace ChaosCarnival.Features
             PlayerAvatar holder = Net.FindAvatar(Net.State.CursedHolderViewID);
             CurseKind kind = (CurseKind)Net.State.CurseType;
 
-            // Each tick this undoes every possession change for every player while nobody is
-            // possessed. It also runs when this client never saw a possession.
-            if (Net.State.PossessedPlayerViewID == -1)
+            // This client undoes the possession changes once, on the first tick after a
+            // possession it saw has ended.
+            if (Net.State.PossessedPlayerViewID != -1)
             {
+                _possessionSeen = true;
+            }
+            else if (_possessionSeen)
+            {
+                _possessionSeen = false;
                 RestorePossession();
             }
 
@@ -898,17 +908,41 @@ namespace ChaosCarnival.Features
             }
         }
 
-        /// <summary>Undoes everything possession changed: camera, player lights, renderers,
-        /// projectors and the voice source's parent.</summary>
+        /// <summary>Undoes everything possession changed: camera, the lights and renderers it
+        /// switched off, projectors and the voice source's parent.</summary>
         public static void RestorePossession()
         {
             if (PlayerAvatar.instance != null && Camera.main != null)
             {
                 // The camera is reset to local zero, which undoes the orbit camera's world
-                // placement. This happens on every tick while nobody is possessed.
+                // placement.
                 Camera.main.transform.localPosition = Vector3.zero;
                 Camera.main.transform.localRotation = Quaternion.identity;
             }
+
+            // Each light gets its intensity back; only those possession switched off come on again.
+            foreach (KeyValuePair<Light, float> light in _possessionLights)
+            {
+                if (light.Key != null)
+                {
+                    light.Key.intensity = light.Value;
+                    if (_possessionLightsOff.Contains(light.Key))
+                    {
+                        light.Key.enabled = true;
+                    }
+                }
+            }
+            foreach (KeyValuePair<Renderer, UnityEngine.Rendering.ShadowCastingMode> renderer in _possessionRenderers)
+            {
+                if (renderer.Key != null)
+                {
+                    renderer.Key.enabled = true;
+                    renderer.Key.shadowCastingMode = renderer.Value;
+                }
+            }
+            _possessionLights.Clear();
+            _possessionLightsOff.Clear();
+            _possessionRenderers.Clear();
 
             foreach (PlayerAvatar player in UnityEngine.Object.FindObjectsOfType<PlayerAvatar>())
             {
@@ -917,21 +951,6 @@ namespace ChaosCarnival.Features
                     continue;
                 }
 
-                foreach (Light light in player.GetComponentsInChildren<Light>(true))
-                {
-                    if (light != null)
-                    {
-                        light.enabled = true;
-                    }
-                }
-                foreach (Renderer renderer in player.GetComponentsInChildren<Renderer>(true))
-                {
-                    if (renderer != null)
-                    {
-                        renderer.enabled = true;
-                        renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
-                    }
-                }
                 foreach (Projector projector in player.GetComponentsInChildren<Projector>(true))
                 {
                     if (projector != null)
@@ -1019,10 +1038,18 @@ namespace ChaosCarnival.Features
                     || (Camera.main != null && lightTransform.IsChildOf(Camera.main.transform));
                 bool lampLike = lightName.Contains("flash") || lightName.Contains("spot") || lightName.Contains("lamp")
                     || transformName.Contains("flash") || transformName.Contains("spot") || transformName.Contains("lamp");
-                // Intensity is set to zero as well as the light being disabled. This runs every
-                // frame and affects lamp-named lights across the whole scene.
+                // Intensity is set to zero as well as the light being disabled, across the whole
+                // scene for lamp-named lights. Each is recorded for RestorePossession first.
                 if (playerBound || lampLike)
                 {
+                    if (!_possessionLights.ContainsKey(light))
+                    {
+                        _possessionLights[light] = light.intensity;
+                    }
+                    if (light.enabled)
+                    {
+                        _possessionLightsOff.Add(light);
+                    }
                     light.enabled = false;
                     light.intensity = 0f;
                 }
@@ -1048,6 +1075,10 @@ namespace ChaosCarnival.Features
             {
                 if (renderer != null && !renderer.transform.IsChildOf(item.transform))
                 {
+                    if (renderer.enabled)
+                    {
+                        _possessionRenderers[renderer] = renderer.shadowCastingMode;
+                    }
                     renderer.enabled = false;
                     renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 }
