@@ -34,12 +34,12 @@ public class PowerUpWeenieTests
     }
 
     [Fact]
-    public void TheWeenieBoxHidesACrawlingPlayerBesideItForFifteenMinutes()
+    public void TheWeenieBoxHidesACrawlingPlayerWithinItsRadiusForFifteenMinutes()
     {
-        // The cart lands 1.5 m before Alice, at (1,0.5,1.5).
+        // The cart lands 1.5 m before Alice, at (1,0.5,1.5); she crawls 2.16 m from it, then 4.30 m (Radius 4).
         string output = Example.Run("buy \"Weenie hiding box\" Alice; use Alice 14; wait 0.2; hurt Alice 10; look; "
-            + "crawl Alice on; wait 0.5; hurt Alice 10; chase Alice; move Alice 5 0 0; wait 0.2; hurt Alice 10; chase Alice; "
-            + "move Alice 1 0 1; wait 0.2; look; wait 900; look", Stocked);
+            + "crawl Alice on; move Alice 1 0 -0.6; wait 0.5; hurt Alice 10; chase Alice; move Alice 5 0 0; wait 0.2; hurt Alice 10; chase Alice; "
+            + "move Alice 1 0 1; wait 0.2; look; wait 900; look", Stocked + "[Weenie Hiding Box]\nRadius = 4\n");
 
         string deployed = After(output, "hurt Alice 10"), hidden = After(output, "crawl Alice on"), gone = After(output, "wait 900");
         Assert.Contains("[Weenie] Deployed Weenie Box physical cart at (1.00, 0.50, 1.50) (view 15).", output);
@@ -56,5 +56,8 @@ public class PowerUpWeenieTests
 
         Assert.Contains("carnival: ChaosCarnival.Poof under (root)", gone);
         Assert.DoesNotContain("Item Cart Pocket", gone);
+
+        string off = Example.Run("buy \"Weenie hiding box\" Alice; use Alice 14; wait 0.2; look", Stocked + "[Weenie Hiding Box]\nEnabled = false\n");
+        Assert.DoesNotContain("Item Cart Pocket", off);
     }
 }

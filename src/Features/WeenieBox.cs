@@ -10,6 +10,11 @@ namespace ChaosCarnival.Features
     {
         private static bool _insideBoxProne;
 
+        public static bool On
+        {
+            get { return Plugin.Enabled && Plugin.CfgWeenieBox.Value; }
+        }
+
         /// <summary>
         /// Runs on every client, so carts spawned by the host get a controller locally even though
         /// only the view IDs are shared; views not yet found here are retried on the next tick.
@@ -66,7 +71,7 @@ namespace ChaosCarnival.Features
 
         public static void Tick()
         {
-            if (!Plugin.Enabled) return;
+            if (!On) return;
             ReconcileControllers();
             HostPruneDeadCarts();
 
@@ -80,9 +85,9 @@ namespace ChaosCarnival.Features
                 WeenieBoxController[] boxes = UnityEngine.Object.FindObjectsOfType<WeenieBoxController>();
                 foreach (WeenieBoxController box in boxes)
                 {
-                    // Same two-metre radius as the damage and chase checks, so the chat line,
+                    // Same configured radius as the damage and chase checks, so the chat line,
                     // invincibility and lost aggro all switch together.
-                    if (Vector3.Distance(pa.transform.position, box.transform.position) < 2f)
+                    if (Vector3.Distance(pa.transform.position, box.transform.position) < Plugin.CfgWeenieBoxRadius.Value)
                     {
                         withinBox = true;
                         break;
@@ -109,7 +114,7 @@ namespace ChaosCarnival.Features
         /// </summary>
         public static bool BlockLocalDamage(PlayerHealth health)
         {
-            if (!Plugin.Enabled) return true;
+            if (!On) return true;
             try
             {
                 PhotonView tPv = health.GetComponent<PhotonView>();
@@ -124,7 +129,7 @@ namespace ChaosCarnival.Features
                 WeenieBoxController[] boxes = UnityEngine.Object.FindObjectsOfType<WeenieBoxController>();
                 foreach (WeenieBoxController box in boxes)
                 {
-                    if (Vector3.Distance(pa.transform.position, box.transform.position) < 2f)
+                    if (Vector3.Distance(pa.transform.position, box.transform.position) < Plugin.CfgWeenieBoxRadius.Value)
                     {
                         return false; // Weenie is invincible inside prone box
                     }
@@ -137,14 +142,14 @@ namespace ChaosCarnival.Features
 
         public static bool BlockChaseTarget(Enemy enemy, PlayerAvatar target)
         {
-            if (!Plugin.Enabled || target == null) return true;
+            if (!On || target == null) return true;
             bool isCrawling = Fx.GetField<bool>(target, "isCrawling");
             if (!isCrawling) return true;
             
             WeenieBoxController[] boxes = UnityEngine.Object.FindObjectsOfType<WeenieBoxController>();
             foreach (WeenieBoxController box in boxes)
             {
-                if (Vector3.Distance(target.transform.position, box.transform.position) < 2f)
+                if (Vector3.Distance(target.transform.position, box.transform.position) < Plugin.CfgWeenieBoxRadius.Value)
                 {
                     // Block enemy chasing the weenie
                     Fx.SetField(enemy, "TargetPlayerAvatar", null);
@@ -158,7 +163,7 @@ namespace ChaosCarnival.Features
 
         public static bool HandleUse(ItemHealthPack pack)
         {
-            if (!Plugin.Enabled) return false;
+            if (!On) return false;
             ItemAttributes ia = Fx.GetField<ItemAttributes>(pack, "itemAttributes");
             if (!CustomItems.IsWeenieBox(ia)) return false;
             ItemToggle toggle = Fx.GetField<ItemToggle>(pack, "itemToggle");
