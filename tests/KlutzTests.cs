@@ -48,6 +48,7 @@ public class KlutzTests
     [Theory]
     [InlineData("Alice", "", "[12,315]", "Bob", "[40]", "x2.0")]
     [InlineData("Bob", "[Klutz]\nClownNoseCosmeticId = 0\nNoseScale = 3\n", "[40,315]", "Alice", "[12]", "x3.0")]
+    [InlineData("Bob", "[Klutz]\nClownNoseCosmeticId = 0\nNoseScale = 1\n", "[40,315]", "Alice", "[12]", "")]
     public void TheKlutzWearsTheClownNoseNextRoundAndApologisesForBreaks(string klutz, string config, string worn, string other, string otherWorn, string scale)
     {
         // In the next level the Small Vase is view 17.
@@ -56,8 +57,9 @@ public class KlutzTests
 
         Assert.Contains($"| cosmetics {worn}", lines.Single(l => l.StartsWith($"  {klutz} view")));
         Assert.Contains($"| cosmetics {otherWorn}", lines.Single(l => l.StartsWith($"  {other} view")));
-        Assert.Single(lines, l => l.Contains($"[Klutz] Nose scaled {scale} on {klutz} (\"Cosmetic Clown Nose(Clone)\")."));
-        Assert.Contains("carnival: ChaosCarnival.NoseScaled under Cosmetic Clown Nose(Clone)", lines);
+        Assert.Equal(scale == "" ? 0 : 1, lines.Count(l => l.Contains("[Klutz] Nose scaled ")));
+        Assert.Equal(scale != "", lines.Any(l => l.Contains($"[Klutz] Nose scaled {scale} on {klutz} (\"Cosmetic Clown Nose(Clone)\").")));
+        Assert.Equal(scale != "", lines.Contains("carnival: ChaosCarnival.NoseScaled under Cosmetic Clown Nose(Clone)"));
         Assert.Equal(klutz == "Alice", lines.Any(l => l.StartsWith("carnival: ChaosCarnival.FirstPersonNose under Main Camera ")));
         Assert.Equal(2, lines.Count(l => l == "[Chat] Alice: Sorry.."));
     }

@@ -255,9 +255,8 @@ namespace ChaosCarnival.Features
                         nose.transform.SetParent(head, false);
                         nose.transform.localPosition = new Vector3(0f, 0.38f, 0.3f);
                         nose.transform.localRotation = Quaternion.identity;
-                        // A configured scale of 1 or below falls back to 2, so the mesh nose is
-                        // always enlarged; 0.24 × 2 gives a 0.48 sphere.
-                        float scale = Plugin.CfgNoseScale.Value > 1f ? Plugin.CfgNoseScale.Value : 2f;
+                        // 0.24 × the configured scale; the default 2 gives a 0.48 sphere.
+                        float scale = Plugin.CfgNoseScale.Value;
                         nose.transform.localScale = new Vector3(0.24f, 0.24f, 0.24f) * scale;
                         var mat = new Material(Shader.Find("Sprites/Default"));
                         mat.color = new Color(1f, 0.05f, 0.05f, 1f);
@@ -310,9 +309,7 @@ namespace ChaosCarnival.Features
         /// </summary>
         static void ScaleNoseTick()
         {
-            float scale = Plugin.CfgNoseScale.Value > 1f ? Plugin.CfgNoseScale.Value : 2f;
-            // Scale is never at or below 1 after the fallback, so this early return does not
-            // trigger.
+            float scale = Plugin.CfgNoseScale.Value;
             if (Mathf.Approximately(scale, 1f)) return;
 
             _scaleRetryTimer -= UnityEngine.Time.deltaTime;
