@@ -149,28 +149,28 @@ public class ShopItemTests
     [Fact]
     public void JumperCablesJumpStartAFallenTeammateAndStayUsable()
     {
-        // Alice at (-2,0,0) gets the cables at (-2,0.5,1), 1.5 m from Bob's head at (-3,0,0).
-        string output = Example.Run("hurt Bob 200; move Alice -2 0 0; buy \"Jumper Cables\" Alice; use Alice 15; wait 0.2; look", "[Spawning]\nShopItemChance = 1\n");
+        // Alice at (1.3,0,0) gets the cables at (1.3,0.5,1), 4.44 m from Bob's head at (-3,0,0).
+        string output = Example.Run("hurt Bob 200; move Alice 1.3 0 0; buy \"Jumper Cables\" Alice; use Alice 15; wait 0.2; look", "[Spawning]\nShopItemChance = 1\n");
 
         Assert.Contains("[Jumper Cables] Alice jump-started Bob back to life! (-50 HP)", output);
         Assert.Contains("Alice view 5 health 50 dead no", output);
         Assert.Contains("Bob view 6 health 51 dead no", output);
-        Assert.Contains("view 15 Item Jumper Cables(Clone) pos (-2.00, 0.50, 1.00) kinematic no toggled no\n", output);
+        Assert.Contains("view 15 Item Jumper Cables(Clone) pos (1.30, 0.50, 1.00) kinematic no toggled no\n", output);
         Assert.DoesNotContain("PlayerDeathHead", output.Substring(output.LastIndexOf("> look")));
     }
 
     [Fact]
     public void JumperCablesRefuseAHeadOutOfRangeAndALastHitPointWhileAHealthPackStillHeals()
     {
-        // From (1,0,0) the cables land at (1,0.5,1), 4.15 m from Bob's head.
-        string output = Example.Run("hurt Bob 200; buy \"Jumper Cables\" Alice; use Alice 15; wait 0.2; look; "
+        // From (2,0,0) the cables land at (2,0.5,1), 5.12 m from Bob's head.
+        string output = Example.Run("hurt Bob 200; move Alice 2 0 0; buy \"Jumper Cables\" Alice; use Alice 15; wait 0.2; look; "
             + "move Alice -2 0 0; buy \"Jumper Cables\" Alice; hurt Alice 99; use Alice 16; wait 0.2; look; "
             + "buy \"Small Health Pack\" Alice; use Alice 17; wait 0.2; look", "[Spawning]\nShopItemChance = 1\n");
 
         Assert.Contains("[Jumper Cables] No fallen teammate in range. Get closer to their head.", output);
         Assert.Contains("[Jumper Cables] You only have 1 HP left! Cannot spare any health.", output);
         Assert.DoesNotContain("jump-started", output);
-        Assert.Contains("view 15 Item Jumper Cables(Clone) pos (1.00, 0.50, 1.00) kinematic no toggled no\n", output);
+        Assert.Contains("view 15 Item Jumper Cables(Clone) pos (2.00, 0.50, 1.00) kinematic no toggled no\n", output);
         Assert.Contains("view 16 Item Jumper Cables(Clone) pos (-2.00, 0.50, 1.00) kinematic no toggled no\n", output);
         Assert.Contains("Alice view 5 health 26 dead no", output);
         Assert.Contains("Bob view 6 health 0 dead yes", output.Substring(output.LastIndexOf("> look")));

@@ -82,9 +82,9 @@ namespace ChaosCarnival.Features
         private static PlayerDeathHead FindNearestDeadHead(Vector3 from)
         {
             PlayerDeathHead best = null;
-            // The search starts at ReviveRange - 1, so only heads strictly closer than 4 units
+            // The search starts at ReviveRange, so only heads strictly closer than 5 units
             // qualify, and the nearest one wins.
-            float bestDist = ReviveRange - 1f;
+            float bestDist = ReviveRange;
             foreach (var head in Object.FindObjectsOfType<PlayerDeathHead>())
             {
                 if (head == null || head.playerAvatar == null) continue;
