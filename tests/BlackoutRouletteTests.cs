@@ -93,12 +93,17 @@ public class BlackoutRouletteTests
     }
 
     [Fact]
-    public void TheHaulChangesByTheMultiplierOnTheHaulAtExtractionButAtLeastFiveThousand()
+    public void TheHaulChangesByTheMultiplierOnTheHaulAtExtractionButAtLeastFiveThousandAndNeverBelowZero()
     {
         // The token alone ($1) is extracted and the Diamond Display ($12000) is hauled during the spin: x0.5 of $5000.
         string output = Spin(28, "haul 14", "wait 4; haul 13; wait 5");
 
         Assert.Contains("BUST. Half the haul evaporates (-$2500)!", output);
         Assert.Contains("haul: $9501 ", output);
+
+        // The Small Vase ($500) extracted, then the token alone: x0.75 of $5000 takes the $501 haul to $0.
+        output = Spin(233, "haul 8; extract; haul 14");
+        Assert.Contains("Carnival tax. The haul pays x0.75 (-$1250)!", output);
+        Assert.Contains("haul: $0 ", output.Substring(output.IndexOf("> wait 9")));
     }
 }

@@ -248,7 +248,7 @@ namespace ChaosCarnival.Features
                 : 0;
             // The floor of 5000 means a small or empty haul still has something to multiply: a
             // 1200 haul is treated as 5000, so a x2 roll adds 5000 and a bankrupt roll subtracts
-            // 5000 from currentHaul.
+            // 5000 from currentHaul, stopping at 0.
             _pendingHaulValue = Mathf.Max(5000f, haul);
 
             // Clear the token from the board
@@ -351,7 +351,7 @@ namespace ChaosCarnival.Features
             if (RoundDirector.instance != null && delta != 0)
             {
                 int cur = Fx.GetField<int>(RoundDirector.instance, "currentHaul");
-                Fx.SetField(RoundDirector.instance, "currentHaul", cur + delta);
+                Fx.SetField(RoundDirector.instance, "currentHaul", Mathf.Max(0, cur + delta));
             }
 
             // The sign and the magnitude are printed separately so a negative delta shows as
