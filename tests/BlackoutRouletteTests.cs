@@ -70,20 +70,20 @@ public class BlackoutRouletteTests
 
     // Each seed's roll lands the plug-in's own ResolveSpin on one outcome (seeds follow the game's order of random draws).
     [Theory]
-    [InlineData(225, "JACKPOT!! The haul pays DOUBLE (+$12001)!", "haul: $24002 ")]
-    [InlineData(115, "Winner! The haul pays x1.5 (+$6000)!", "haul: $18001 ")]
-    [InlineData(114, "The wheel lands on... nothing. The house smiles.", "haul: $12001 ")]
-    [InlineData(233, "Carnival tax. The haul pays x0.75 (-$3000)!", "haul: $9001 ")]
-    [InlineData(28, "BUST. Half the haul evaporates (-$6000)!", "haul: $6001 ")]
-    [InlineData(123, "MONSTER NAP! Every creature sleeps for 30 seconds. (1 down)", "enemy: Enemy - Duck pos (20.00, 0.00, 0.00) frozen ")]
-    [InlineData(122, "HEALING WAVE! The carnival loves you. Everyone patched up.", "Alice view 5 health 100 ")]
-    [InlineData(217, "BANKRUPT! The house takes EVERYTHING (-$12001)!", "haul: $0 ")]
-    [InlineData(384, "THE HOUSE DEMANDS A SACRIFICE! Alice self-destructs in 15 seconds.", "haul: $32001 ")]
-    [InlineData(12, "BUBBLE GUTS OUTBREAK! The whole crew is ripping ass!", "carnival: ChaosCarnival.OutbreakFart under Voice")]
-    [InlineData(1431263, "GOLDEN RAIN! 4 fresh valuables rain down on the crew!", "  view 18 Valuable")]
+    [InlineData(36, "JACKPOT!! The haul pays DOUBLE (+$12001)!", "haul: $24002 ")]
+    [InlineData(12, "Winner! The haul pays x1.5 (+$6000)!", "haul: $18001 ")]
+    [InlineData(35, "The wheel lands on... nothing. The house smiles.", "haul: $12001 ")]
+    [InlineData(11, "Carnival tax. The haul pays x0.75 (-$3000)!", "haul: $9001 ")]
+    [InlineData(51, "BUST. Half the haul evaporates (-$6000)!", "haul: $6001 ")]
+    [InlineData(4, "MONSTER NAP! Every creature sleeps for 30 seconds. (1 down)", "enemy: Enemy - Duck pos (20.00, 0.00, 0.00) frozen ")]
+    [InlineData(27, "HEALING WAVE! The carnival loves you. Everyone patched up.", "Alice view 5 health 100 ")]
+    [InlineData(44, "BANKRUPT! The house takes EVERYTHING (-$12001)!", "haul: $0 ")]
+    [InlineData(3, "THE HOUSE DEMANDS A SACRIFICE! Alice self-destructs in 15 seconds.", "haul: $32001 ")]
+    [InlineData(20, "BUBBLE GUTS OUTBREAK! The whole crew is ripping ass!", "carnival: ChaosCarnival.OutbreakFart under Voice")]
+    [InlineData(43, "GOLDEN RAIN! 4 fresh valuables rain down on the crew!", "  view 18 Valuable")]
     [InlineData(107, "LIGHTS OUT! The carnival cuts the power. Loot glows; something hunts.", "carnival: ChaosCarnival.LootGlow under Valuable")]
-    [InlineData(106, "GRAVE ROBBER! The carnival drags 1 fallen crew back to life!", "Bob view 6 health 100 dead no")]
-    [InlineData(321, "JITTER OUTBREAK! Everyone's legs stop taking orders!", "camera shake 1.1")]
+    [InlineData(130, "GRAVE ROBBER! The carnival drags 1 fallen crew back to life!", "Bob view 6 health 100 dead no")]
+    [InlineData(19, "JITTER OUTBREAK! Everyone's legs stop taking orders!", "camera shake 1.1")]
     public void TheWheelLandsOnEachOutcomeOfItsTable(int seed, string outcome, string effect)
     {
         string output = Spin(seed, "haul 13; haul 14");
@@ -96,7 +96,7 @@ public class BlackoutRouletteTests
     public void TheHaulChangesByTheMultiplierOnTheHaulAtExtractionButAtLeastFiveThousand()
     {
         // The token alone ($1) is extracted and the Diamond Display ($12000) is hauled during the spin: x0.5 of $5000.
-        string output = Spin(28, "haul 14", "wait 4; haul 13; wait 5");
+        string output = Spin(51, "haul 14", "wait 4; haul 13; wait 5");
 
         Assert.Contains("BUST. Half the haul evaporates (-$2500)!", output);
         Assert.Contains("haul: $9501 ", output);

@@ -25,21 +25,23 @@ public class CurseTests
     const string Red = "RGBA(1.00, 0.10, 0.05, 1.00)", Green = "RGBA(0.25, 1.00, 0.20, 1.00)";
 
     [Fact]
-    public void PickRaisesOneValuableGlowsItRedAndRollsAgainWhenItIsDestroyed()
+    public void PickRaisesOneValuableGlowsItRedAndPicksAgainOnlyWhenTheHeldItemVanishes()
     {
-        // No curse enabled: the pool falls back to bubble guts. The vase is not cursed: breaking it rolls nothing.
-        string output = Example.Run("look; break 8 600; wait 0.1; break 12 20000; wait 0.1; look", Config("none"), "--seed", "3");
+        // No curse enabled: the pool falls back to bubble guts. The vase is not cursed: breaking it picks nothing.
+        string output = Example.Run("look; break 8 600; wait 0.1; grab Alice 12; haul 12; extract one; wait 1.1; look; haul 13; extract; wait 2", Config("none"));
         var l = Looks(output);
 
         Assert.Contains("[Curse] Picked \"Valuable Piano(Clone)\" worth $10800 (base $8000 + $2800 bonus) carrying CURSE OF THE BUBBLE GUTS", l[0]);
         Assert.Contains("view 12 Valuable Piano(Clone) $10800", l[1]);
         Assert.Contains($"carnival: ChaosCarnival.GlowLight under Valuable Piano(Clone) {Red}", l[1]);
         Assert.Single(l[1].Split('\n'), s => s.EndsWith(Red));
-        string afterVase = l[1].Substring(0, l[1].IndexOf("> break 12"));
+        string afterVase = l[1].Substring(0, l[1].IndexOf("> grab Alice 12"));
         Assert.DoesNotContain("[Curse] Picked", afterVase);
         Assert.Contains("[Curse] Picked \"Valuable Diamond Display(Clone)\" worth $16200 (base $12000 + $4200 bonus) carrying CURSE OF THE BUBBLE GUTS", l[1]);
         Assert.Contains("view 13 Valuable Diamond Display(Clone) $16200", l[2]);
         Assert.Contains($"carnival: ChaosCarnival.GlowLight under Valuable Diamond Display(Clone) {Red}", l[2]);
+        // Gone while nobody held it, it stays the round's cursed item.
+        Assert.Equal(2, Count(output, "[Curse] Picked"));
     }
 
     [Fact]
@@ -231,9 +233,8 @@ public class CurseRuleTests
         var valuables = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
         var before = valuables.Select(v => v.dollarValueOriginal).ToArray();
         foreach (var v in valuables) v.dollarValueOriginal = original;
-        Net.State.CursedViewID = -1;
 
-        string log = InProcess.Capture(() => InProcess.Wait(1f / 30f));
+        string log = InProcess.Capture(Curses.HostRoundSetup);
 
         Assert.Contains($"worth ${cursed} (base $", log);
         for (int i = 0; i < valuables.Length; i++) valuables[i].dollarValueOriginal = before[i];

@@ -65,11 +65,12 @@ public class LotteryMeltdownTests
     }
 
     [Fact]
-    public void WhenTheSetupRollFailsTheHostRollsAgainEachFrame()
+    public void WhenTheSetupRollsFailNeitherTheLotteryNorTheCursedItemComesThatLevel()
     {
-        string output = Example.Run("wait 3", "[Spawning]\nSpecialItemChance = 0.05\n");
+        string output = Example.Run("wait 20", "[Spawning]\nSpecialItemChance = 0.02\n");
 
-        Assert.InRange(output.IndexOf("[Lottery] Picked"), output.IndexOf("[Round] New round initialized.") + 1, output.Length);
+        Assert.Contains("[Curse] No cursed item this level (roll).", output);
+        Assert.DoesNotContain("Picked", output);
     }
 
     [Fact]

@@ -72,7 +72,8 @@ public class SyncTests
     [Fact]
     public void ANewLevelResetsTheRoundButKeepsTheKlutzAfterTheRoundEndHooksRan()
     {
-        string output = Example.Run("grab Bob 8; break 8 200; wait 1; next; wait 1; nameplate Bob; map on; wait 0.1; hud; look");
+        // Seed 8's setup roll brings the lottery into the first level.
+        string output = Example.Run("grab Bob 8; break 8 200; wait 1; next; wait 1; nameplate Bob; map on; wait 0.1; hud; look", "", "--seed", "8");
 
         var lines = output.Split('\n');
         var rounds = Enumerable.Range(0, lines.Length).Where(i => lines[i].Contains("[Round] New round initialized.")).ToArray();

@@ -119,6 +119,7 @@ namespace ChaosCarnival.Features
         private static GameObject _activeFartGO;
         private static readonly List<Transform> _scaledTransforms = new List<Transform>();
         private static float _holderCheckTimer;
+        private static bool _roundRolled;
 
         static Curses()
         {
@@ -139,7 +140,9 @@ namespace ChaosCarnival.Features
                 _curseAnnounced = false;
                 _infection.Clear();
                 _announcedInfections.Clear();
-                if (!Plugin.FeatureRoll())
+                // The feature is rolled once for the whole round; HostTick retries only the pick.
+                _roundRolled = Plugin.FeatureRoll();
+                if (!_roundRolled)
                 {
                     Plugin.Log.LogInfo("[Curse] No cursed item this level (roll).");
                     return;
@@ -346,11 +349,12 @@ namespace ChaosCarnival.Features
                 HostDespawnGoblins(true);
             }
 
-            // When no cursed item exists, because none was picked or the item was destroyed, a
-            // fresh roll runs every host tick. Each roll can pick a new item.
-            if (Net.State.CursedViewID == -1 || Net.FindViewObject(Net.State.CursedViewID) == null)
+            // When no cursed item exists, because the valuables were not there yet or the holder
+            // check cleared a vanished one, the pick is retried every host tick if the round's
+            // roll passed.
+            if (Net.State.CursedViewID == -1)
             {
-                if (Plugin.FeatureRoll())
+                if (_roundRolled)
                 {
                     TryPickCursedValuable();
                 }
@@ -440,7 +444,7 @@ namespace ChaosCarnival.Features
             {
                 Net.State.CursedHolderViewID = -1;
                 // The item can no longer be found, which most likely means it was smashed.
-                // Clearing CursedViewID lets HostTick roll a new cursed item.
+                // Clearing CursedViewID lets HostTick pick a new cursed item.
                 if (cursed == null)
                 {
                     Net.State.CursedViewID = -1;

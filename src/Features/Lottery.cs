@@ -15,6 +15,7 @@ namespace ChaosCarnival.Features
         static float _baseValue;
         static float _fluctuateTimer;
         static bool _finished;
+        static bool _rolled;
 
         public static bool On => Plugin.Enabled;
 
@@ -26,7 +27,9 @@ namespace ChaosCarnival.Features
             // Round state resets before the authority check so clients also clear the previous
             // round's finish and music flags.
             if (!On || !Net.IsAuthority) return;
-            if (Plugin.FeatureRoll()) TryPickValuable();
+            // Roll the feature once for the whole round; HostTick retries only the pick.
+            _rolled = Plugin.FeatureRoll();
+            if (_rolled) TryPickValuable();
         }
 
         /// <summary>Pick a random valuable that isn't the cursed item.</summary>
@@ -37,7 +40,7 @@ namespace ChaosCarnival.Features
             if (all == null || all.Length < 2) return false;
 
             // After 20 random draws that all hit the cursed item or lack a view, no pick is made
-            // this call; HostTick rolls again later.
+            // this call; HostTick tries again later if the round's roll passed.
             for (int attempt = 0; attempt < 20; attempt++)
             {
                 var candidate = all[Random.Range(0, all.Length)];
@@ -61,7 +64,7 @@ namespace ChaosCarnival.Features
             if (!On || !Net.IsAuthority || _finished) return;
             if (Net.State.LotteryViewID == -1)
             {
-                if (Plugin.FeatureRoll()) TryPickValuable();
+                if (_rolled) TryPickValuable();
                 return;
             }
 
