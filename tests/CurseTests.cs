@@ -145,12 +145,13 @@ public class CurseTests
     [Fact]
     public void ConfessionComesFourSecondsAfterThePickupAndThenEvery18To32Seconds()
     {
-        var l = Looks(Example.Run("grab Alice 8; wait 5; look; grab Alice 12; wait 3.9; look; wait 0.2; look; wait 17.8; look; wait 14.2; look", Config("Confession")));
+        // In a room Bob is another client's player: the host times his confessions.
+        var l = Looks(Example.Run("grab Bob 8; wait 5; look; grab Bob 12; wait 3.9; look; wait 0.2; look; wait 17.8; look; wait 14.2; look", Config("Confession"), "--multiplayer"));
 
         Assert.DoesNotContain("[Confession]", l[0] + l[1]);
-        Assert.Matches(@"\[BigMessage\] \S+ \[Confession\] Alice: [A-Z].+[.!]\n", l[2]);
+        Assert.Matches(@"\[BigMessage\] \S+ \[Confession\] Bob: [A-Z].+[.!]\n", l[2]);
         Assert.DoesNotContain("[Confession]", l[3]);
-        Assert.Single(Regex.Matches(l[4], @"\[Confession\] Alice: "));
+        Assert.Single(Regex.Matches(l[4], @"\[Confession\] Bob: "));
     }
 
     [Fact]

@@ -1357,7 +1357,8 @@ namespace ChaosCarnival.Features
                 _confessTimer = 4f;
                 return;
             }
-            if (!IsLocalHolder(holder))
+            // Only the host can broadcast, so it times the confessions for whoever holds the item.
+            if (!Net.IsAuthority)
             {
                 return;
             }
