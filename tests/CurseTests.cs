@@ -125,20 +125,22 @@ public class CurseTests
     public void RadiationSpreadsToNearbyPlayersWhoGlowUntilItWearsOffAndDrainsTheLocalPlayer()
     {
         var l = Looks(Example.Run(
-            "grab Bob 8; wait 1; look; release Bob 8; grab Alice 12; move Bob 2 0 0; wait 1; look; move Bob -8 0 0; wait 13; look; move Bob 2 0 0; wait 1; look",
-            Config("Radiation")));
+            "grab Bob 8; wait 1; look; release Bob 8; grab Alice 12; move Bob 2 0 0; wait 1; look" + string.Concat(Enumerable.Repeat("; wait 0.4; look", 25))
+            + "; move Bob -8 0 0; wait 9; look; move Bob 2 0 0; wait 1; look",
+            Config("Radiation", "InfectionSeconds = 8\n")));
 
         Assert.DoesNotContain("Aura", l[1]);
         Assert.Contains($"carnival: ChaosCarnival.Aura under Alice RGBA(0.50, 1.00, 0.15, 1.00)", l[2]);
-        Assert.Contains("carnival: ChaosCarnival.Aura under Bob", l[2]);
         Assert.Contains("[Curse] Bob IRRADIATED!", l[1]);
-        // Away from Alice, Bob's infection ends after the 12 s (Bob is not the local player: no drain).
-        Assert.DoesNotContain("Aura under Bob", l[3]);
-        Assert.Contains("Aura under Alice", l[3]);
-        Assert.Contains("health 88 ", Player(l[3], "Alice"));
-        Assert.Contains("health 100 ", Player(l[3], "Bob"));
+        // Beside Alice for 11 s, longer than the 8 s infection, Bob stays infected all along.
+        Assert.All(l[2..^2], look => Assert.Contains("carnival: ChaosCarnival.Aura under Bob", look));
+        // Away from Alice, Bob's infection ends 8 s after the last contact (Bob is not the local player: no drain).
+        Assert.DoesNotContain("Aura under Bob", l[^2]);
+        Assert.Contains("Aura under Alice", l[^2]);
+        Assert.Contains("health 85 ", Player(l[^2], "Alice"));
+        Assert.Contains("health 100 ", Player(l[^2], "Bob"));
         // Infected again, announced once a level.
-        Assert.Contains("Aura under Bob", l[4]);
+        Assert.Contains("Aura under Bob", l[^1]);
         Assert.Equal(1, Count(string.Concat(l), "IRRADIATED"));
     }
 

@@ -546,14 +546,19 @@ namespace ChaosCarnival.Features
                         continue;
                     }
                     PhotonView view = player.GetComponent<PhotonView>();
-                    // Players who are already infected are skipped, so nearby contact does not
-                    // refresh their countdown. Only the holder gets refreshed.
-                    if (view == null || _infection.ContainsKey(view.ViewID))
+                    if (view == null || player == source)
                     {
                         continue;
                     }
                     if (Vector3.Distance(player.transform.position, source.transform.position) < 2.2f)
                     {
+                        // Contact sets an infected player's countdown back to full. Only a new
+                        // infection is announced and changes the synced set.
+                        if (_infection.ContainsKey(view.ViewID))
+                        {
+                            _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
+                            continue;
+                        }
                         _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
                         changed = true;
                         // Each player is announced only once per level, even if they are infected
