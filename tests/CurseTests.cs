@@ -79,17 +79,19 @@ public class CurseTests
     [Fact]
     public void BubbleGutsFartsUnderTheHoldersVoiceAndWobblesItWithVoiceVibrato()
     {
-        const string commands = "grab Bob 8; wait 1; look; grab Alice 12; wait 0.6; look; wait 2.3; look; release Alice 12; wait 5; look";
-        var l = Looks(Example.Run(commands, Config("BubbleGuts")));
+        const string commands = "grab Bob 8; wait 1; look; grab Alice 12; wait 0.6; look; wait 1.8; look; wait 0.7; look; release Alice 12; wait 5; look";
+        const string gaps = "[Fart Curse]\nFartMinInterval = 1.5\nFartMaxInterval = 2\n";
+        var l = Looks(Example.Run(commands, Config("BubbleGuts", gaps)));
 
         Assert.DoesNotContain("ChaosCarnival.Fart", l[1]);
         Assert.Contains("carnival: ChaosCarnival.Fart under Voice", l[2]);
         Assert.Contains("| voice pitch 0.72", Player(l[2], "Alice"));
-        // The half-second clip is over; the next one waits 2.5 to 5 s after it.
+        // The half-second clip is over; the next one comes 1.5 to 2 s after it.
         Assert.DoesNotContain("ChaosCarnival.Fart", l[3]);
-        Assert.DoesNotContain("ChaosCarnival.Fart", l[4]);
+        Assert.Contains("carnival: ChaosCarnival.Fart under Voice", l[4]);
+        Assert.DoesNotContain("ChaosCarnival.Fart", l[5]);
 
-        var quiet = Looks(Example.Run(commands, Config("BubbleGuts", "[Fart Curse]\nVoiceVibrato = false\n")));
+        var quiet = Looks(Example.Run(commands, Config("BubbleGuts", gaps + "VoiceVibrato = false\n")));
         Assert.Contains("carnival: ChaosCarnival.Fart under Voice", quiet[2]);
         Assert.DoesNotContain("voice pitch", quiet[2]);
     }

@@ -854,6 +854,7 @@ namespace ChaosCarnival.Features
                 _fartTimer = 0.5f;
                 return;
             }
+            _fartTimer -= Time.deltaTime;
             // A new fart waits until the previous one's object has been destroyed, which happens
             // at clip length plus 0.2s. Overlapping sounds are not possible.
             if (_activeFartGO != null)
@@ -861,7 +862,6 @@ namespace ChaosCarnival.Features
                 return;
             }
 
-            _fartTimer -= Time.deltaTime;
             if (_fartTimer > 0f)
             {
                 return;
@@ -874,9 +874,9 @@ namespace ChaosCarnival.Features
             }
 
             float length = clip.length > 0f ? clip.length : 2f;
-            // The next fart is timed from the start of this one. Example: a 1.5s clip gives a gap
-            // of 4 to 6.5s before the next one.
-            _fartTimer = length + UnityEngine.Random.Range(2.5f, 5f);
+            // The next fart is timed from the start of this one. Example: a 1.5s clip with the
+            // default options starts the next one 2.7 to 4.3s later, 1.2 to 2.8s after it ends.
+            _fartTimer = length + UnityEngine.Random.Range(Plugin.CfgFartMinInterval.Value, Plugin.CfgFartMaxInterval.Value);
 
             PlayerVoiceChat voice = Fx.GetField<PlayerVoiceChat>(holder, "voiceChat");
             Transform parent = voice != null ? voice.transform : holder.transform;
