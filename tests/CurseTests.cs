@@ -25,21 +25,23 @@ public class CurseTests
     const string Red = "RGBA(1.00, 0.10, 0.05, 1.00)", Green = "RGBA(0.25, 1.00, 0.20, 1.00)";
 
     [Fact]
-    public void PickRaisesOneValuableGlowsItRedAndRollsAgainWhenItIsDestroyed()
+    public void PickRaisesOneValuableGlowsItRedAndPicksAgainOnlyWhenTheHeldItemVanishes()
     {
-        // No curse enabled: the pool falls back to bubble guts. The vase is not cursed: breaking it rolls nothing.
-        string output = Example.Run("look; break 8 600; wait 0.1; break 12 20000; wait 0.1; look", Config("none"), "--seed", "3");
+        // No curse enabled: the pool falls back to bubble guts. The vase is not cursed: breaking it picks nothing.
+        string output = Example.Run("look; break 8 600; wait 0.1; grab Alice 12; haul 12; extract one; wait 1.1; look; haul 13; extract; wait 2", Config("none"));
         var l = Looks(output);
 
         Assert.Contains("[Curse] Picked \"Valuable Piano(Clone)\" worth $10800 (base $8000 + $2800 bonus) carrying CURSE OF THE BUBBLE GUTS", l[0]);
         Assert.Contains("view 12 Valuable Piano(Clone) $10800", l[1]);
         Assert.Contains($"carnival: ChaosCarnival.GlowLight under Valuable Piano(Clone) {Red}", l[1]);
         Assert.Single(l[1].Split('\n'), s => s.EndsWith(Red));
-        string afterVase = l[1].Substring(0, l[1].IndexOf("> break 12"));
+        string afterVase = l[1].Substring(0, l[1].IndexOf("> grab Alice 12"));
         Assert.DoesNotContain("[Curse] Picked", afterVase);
         Assert.Contains("[Curse] Picked \"Valuable Diamond Display(Clone)\" worth $16200 (base $12000 + $4200 bonus) carrying CURSE OF THE BUBBLE GUTS", l[1]);
         Assert.Contains("view 13 Valuable Diamond Display(Clone) $16200", l[2]);
         Assert.Contains($"carnival: ChaosCarnival.GlowLight under Valuable Diamond Display(Clone) {Red}", l[2]);
+        // Gone while nobody held it, it stays the round's cursed item.
+        Assert.Equal(2, Count(output, "[Curse] Picked"));
     }
 
     [Fact]
@@ -77,17 +79,19 @@ public class CurseTests
     [Fact]
     public void BubbleGutsFartsUnderTheHoldersVoiceAndWobblesItWithVoiceVibrato()
     {
-        const string commands = "grab Bob 8; wait 1; look; grab Alice 12; wait 0.6; look; wait 2.3; look; release Alice 12; wait 5; look";
-        var l = Looks(Example.Run(commands, Config("BubbleGuts")));
+        const string commands = "grab Bob 8; wait 1; look; grab Alice 12; wait 0.6; look; wait 1.8; look; wait 0.7; look; release Alice 12; wait 5; look";
+        const string gaps = "[Fart Curse]\nFartMinInterval = 1.5\nFartMaxInterval = 2\n";
+        var l = Looks(Example.Run(commands, Config("BubbleGuts", gaps)));
 
         Assert.DoesNotContain("ChaosCarnival.Fart", l[1]);
         Assert.Contains("carnival: ChaosCarnival.Fart under Voice", l[2]);
         Assert.Contains("| voice pitch 0.72", Player(l[2], "Alice"));
-        // The half-second clip is over; the next one waits 2.5 to 5 s after it.
+        // The half-second clip is over; the next one comes 1.5 to 2 s after it.
         Assert.DoesNotContain("ChaosCarnival.Fart", l[3]);
-        Assert.DoesNotContain("ChaosCarnival.Fart", l[4]);
+        Assert.Contains("carnival: ChaosCarnival.Fart under Voice", l[4]);
+        Assert.DoesNotContain("ChaosCarnival.Fart", l[5]);
 
-        var quiet = Looks(Example.Run(commands, Config("BubbleGuts", "[Fart Curse]\nVoiceVibrato = false\n")));
+        var quiet = Looks(Example.Run(commands, Config("BubbleGuts", gaps + "VoiceVibrato = false\n")));
         Assert.Contains("carnival: ChaosCarnival.Fart under Voice", quiet[2]);
         Assert.DoesNotContain("voice pitch", quiet[2]);
     }
@@ -123,32 +127,35 @@ public class CurseTests
     public void RadiationSpreadsToNearbyPlayersWhoGlowUntilItWearsOffAndDrainsTheLocalPlayer()
     {
         var l = Looks(Example.Run(
-            "grab Bob 8; wait 1; look; release Bob 8; grab Alice 12; move Bob 2 0 0; wait 1; look; move Bob -8 0 0; wait 13; look; move Bob 2 0 0; wait 1; look",
-            Config("Radiation")));
+            "grab Bob 8; wait 1; look; release Bob 8; grab Alice 12; move Bob 2 0 0; wait 1; look" + string.Concat(Enumerable.Repeat("; wait 0.4; look", 25))
+            + "; move Bob -8 0 0; wait 9; look; move Bob 2 0 0; wait 1; look",
+            Config("Radiation", "InfectionSeconds = 8\n")));
 
         Assert.DoesNotContain("Aura", l[1]);
         Assert.Contains($"carnival: ChaosCarnival.Aura under Alice RGBA(0.50, 1.00, 0.15, 1.00)", l[2]);
-        Assert.Contains("carnival: ChaosCarnival.Aura under Bob", l[2]);
         Assert.Contains("[Curse] Bob IRRADIATED!", l[1]);
-        // Away from Alice, Bob's infection ends after the 12 s (Bob is not the local player: no drain).
-        Assert.DoesNotContain("Aura under Bob", l[3]);
-        Assert.Contains("Aura under Alice", l[3]);
-        Assert.Contains("health 88 ", Player(l[3], "Alice"));
-        Assert.Contains("health 100 ", Player(l[3], "Bob"));
+        // Beside Alice for 11 s, longer than the 8 s infection, Bob stays infected all along.
+        Assert.All(l[2..^2], look => Assert.Contains("carnival: ChaosCarnival.Aura under Bob", look));
+        // Away from Alice, Bob's infection ends 8 s after the last contact (Bob is not the local player: no drain).
+        Assert.DoesNotContain("Aura under Bob", l[^2]);
+        Assert.Contains("Aura under Alice", l[^2]);
+        Assert.Contains("health 85 ", Player(l[^2], "Alice"));
+        Assert.Contains("health 100 ", Player(l[^2], "Bob"));
         // Infected again, announced once a level.
-        Assert.Contains("Aura under Bob", l[4]);
+        Assert.Contains("Aura under Bob", l[^1]);
         Assert.Equal(1, Count(string.Concat(l), "IRRADIATED"));
     }
 
     [Fact]
     public void ConfessionComesFourSecondsAfterThePickupAndThenEvery18To32Seconds()
     {
-        var l = Looks(Example.Run("grab Alice 8; wait 5; look; grab Alice 12; wait 3.9; look; wait 0.2; look; wait 17.8; look; wait 14.2; look", Config("Confession")));
+        // In a room Bob is another client's player: the host times his confessions.
+        var l = Looks(Example.Run("grab Bob 8; wait 5; look; grab Bob 12; wait 3.9; look; wait 0.2; look; wait 17.8; look; wait 14.2; look", Config("Confession"), "--multiplayer"));
 
         Assert.DoesNotContain("[Confession]", l[0] + l[1]);
-        Assert.Matches(@"\[BigMessage\] \S+ \[Confession\] Alice: [A-Z].+[.!]\n", l[2]);
+        Assert.Matches(@"\[BigMessage\] \S+ \[Confession\] Bob: [A-Z].+[.!]\n", l[2]);
         Assert.DoesNotContain("[Confession]", l[3]);
-        Assert.Single(Regex.Matches(l[4], @"\[Confession\] Alice: "));
+        Assert.Single(Regex.Matches(l[4], @"\[Confession\] Bob: "));
     }
 
     [Fact]
@@ -231,9 +238,8 @@ public class CurseRuleTests
         var valuables = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
         var before = valuables.Select(v => v.dollarValueOriginal).ToArray();
         foreach (var v in valuables) v.dollarValueOriginal = original;
-        Net.State.CursedViewID = -1;
 
-        string log = InProcess.Capture(() => InProcess.Wait(1f / 30f));
+        string log = InProcess.Capture(Curses.HostRoundSetup);
 
         Assert.Contains($"worth ${cursed} (base $", log);
         for (int i = 0; i < valuables.Length; i++) valuables[i].dollarValueOriginal = before[i];

@@ -124,6 +124,7 @@ namespace ChaosCarnival.Features
         private static GameObject _activeFartGO;
         private static readonly List<Transform> _scaledTransforms = new List<Transform>();
         private static float _holderCheckTimer;
+        private static bool _roundRolled;
 
         static Curses()
         {
@@ -144,7 +145,9 @@ namespace ChaosCarnival.Features
                 _curseAnnounced = false;
                 _infection.Clear();
                 _announcedInfections.Clear();
-                if (!Plugin.FeatureRoll())
+                // The feature is rolled once for the whole round; HostTick retries only the pick.
+                _roundRolled = Plugin.FeatureRoll();
+                if (!_roundRolled)
                 {
                     Plugin.Log.LogInfo("[Curse] No cursed item this level (roll).");
                     return;
@@ -351,11 +354,12 @@ namespace ChaosCarnival.Features
                 HostDespawnGoblins(true);
             }
 
-            // When no cursed item exists, because none was picked or the item was destroyed, a
-            // fresh roll runs every host tick. Each roll can pick a new item.
-            if (Net.State.CursedViewID == -1 || Net.FindViewObject(Net.State.CursedViewID) == null)
+            // When no cursed item exists, because the valuables were not there yet or the holder
+            // check cleared a vanished one, the pick is retried every host tick if the round's
+            // roll passed.
+            if (Net.State.CursedViewID == -1)
             {
-                if (Plugin.FeatureRoll())
+                if (_roundRolled)
                 {
                     TryPickCursedValuable();
                 }
@@ -445,7 +449,7 @@ namespace ChaosCarnival.Features
             {
                 Net.State.CursedHolderViewID = -1;
                 // The item can no longer be found, which most likely means it was smashed.
-                // Clearing CursedViewID lets HostTick roll a new cursed item.
+                // Clearing CursedViewID lets HostTick pick a new cursed item.
                 if (cursed == null)
                 {
                     Net.State.CursedViewID = -1;
@@ -547,14 +551,19 @@ namespace ChaosCarnival.Features
                         continue;
                     }
                     PhotonView view = player.GetComponent<PhotonView>();
-                    // Players who are already infected are skipped, so nearby contact does not
-                    // refresh their countdown. Only the holder gets refreshed.
-                    if (view == null || _infection.ContainsKey(view.ViewID))
+                    if (view == null || player == source)
                     {
                         continue;
                     }
                     if (Vector3.Distance(player.transform.position, source.transform.position) < 2.2f)
                     {
+                        // Contact sets an infected player's countdown back to full. Only a new
+                        // infection is announced and changes the synced set.
+                        if (_infection.ContainsKey(view.ViewID))
+                        {
+                            _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
+                            continue;
+                        }
                         _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
                         changed = true;
                         // Each player is announced only once per level, even if they are infected
@@ -855,6 +864,7 @@ namespace ChaosCarnival.Features
                 _fartTimer = 0.5f;
                 return;
             }
+            _fartTimer -= Time.deltaTime;
             // A new fart waits until the previous one's object has been destroyed, which happens
             // at clip length plus 0.2s. Overlapping sounds are not possible.
             if (_activeFartGO != null)
@@ -862,7 +872,6 @@ namespace ChaosCarnival.Features
                 return;
             }
 
-            _fartTimer -= Time.deltaTime;
             if (_fartTimer > 0f)
             {
                 return;
@@ -875,9 +884,9 @@ namespace ChaosCarnival.Features
             }
 
             float length = clip.length > 0f ? clip.length : 2f;
-            // The next fart is timed from the start of this one. Example: a 1.5s clip gives a gap
-            // of 4 to 6.5s before the next one.
-            _fartTimer = length + UnityEngine.Random.Range(2.5f, 5f);
+            // The next fart is timed from the start of this one. Example: a 1.5s clip with the
+            // default options starts the next one 2.7 to 4.3s later, 1.2 to 2.8s after it ends.
+            _fartTimer = length + UnityEngine.Random.Range(Plugin.CfgFartMinInterval.Value, Plugin.CfgFartMaxInterval.Value);
 
             PlayerVoiceChat voice = Fx.GetField<PlayerVoiceChat>(holder, "voiceChat");
             Transform parent = voice != null ? voice.transform : holder.transform;
@@ -1384,7 +1393,8 @@ namespace ChaosCarnival.Features
                 _confessTimer = 4f;
                 return;
             }
-            if (!IsLocalHolder(holder))
+            // Only the host can broadcast, so it times the confessions for whoever holds the item.
+            if (!Net.IsAuthority)
             {
                 return;
             }
