@@ -102,7 +102,7 @@ public class BlackoutRouletteTests
         Assert.Contains("haul: $9501 ", output);
 
         // The Small Vase ($500) extracted, then the token alone: x0.75 of $5000 takes the $501 haul to $0.
-        output = Spin(233, "haul 8; extract; haul 14");
+        output = Spin(11, "haul 8; extract; haul 14");
         Assert.Contains("Carnival tax. The haul pays x0.75 (-$1250)!", output);
         Assert.Contains("haul: $0 ", output.Substring(output.IndexOf("> wait 9")));
     }
