@@ -557,14 +557,14 @@ namespace ChaosCarnival.Features
                     }
                     if (Vector3.Distance(player.transform.position, source.transform.position) < 2.2f)
                     {
-                        // Contact sets an infected player's countdown back to full. Only a new
-                        // infection is announced and changes the synced set.
-                        if (_infection.ContainsKey(view.ViewID))
+                        // Contact sets the countdown back to full. Only a new infection is
+                        // announced and changes the synced set.
+                        bool infected = _infection.ContainsKey(view.ViewID);
+                        _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
+                        if (infected)
                         {
-                            _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
                             continue;
                         }
-                        _infection[view.ViewID] = Plugin.CfgInfectionSeconds.Value;
                         changed = true;
                         // Each player is announced only once per level, even if they are infected
                         // again after recovering. The set is cleared in HostRoundSetup.
