@@ -79,6 +79,7 @@ namespace ChaosCarnival
                 // Destroyed after 2 s, longer than the 0.9 s maximum lifetime, so the last
                 // particles fade out first.
                 UnityEngine.Object.Destroy(go, 2f);
+                UnityEngine.Object.Destroy(psr.sharedMaterial, 2f);
             }
             catch (Exception e) { Plugin.Log.LogWarning($"[Fx] Poof failed: {e.Message}"); }
         }

@@ -209,10 +209,11 @@ namespace ChaosCarnival
             switch (msgType)
             {
                 case MsgState:
-                    // Each state message replaces the whole State object. Listeners should
-                    // therefore read Net.State again after the event and not keep an old
-                    // reference.
-                    State = CarnivalState.Unpack((object[])payload);
+                    // Each state message replaces the whole State object on a client. Listeners
+                    // should therefore read Net.State again after the event and not keep an old
+                    // reference. The authority keeps its own State: its echoed snapshot may be
+                    // older than changes made since it was sent.
+                    if (!IsAuthority) State = CarnivalState.Unpack((object[])payload);
                     OnStateChanged?.Invoke();
                     break;
                 case MsgPoof:

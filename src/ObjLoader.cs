@@ -199,7 +199,6 @@ namespace ChaosCarnival
                     ?? Shader.Find("Universal Render Pipeline/Lit") // URP
                     ?? Shader.Find("HDRP/Lit")                   // HDRP
                     ?? Shader.Find("Standard")                   // BiRP
-                    ?? Shader.Find("Sprites/Default")            // sprite fallback
                     ;
 
                 // Scan for active lit shaders in live scene if standard find failed

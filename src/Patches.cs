@@ -437,7 +437,7 @@ namespace ChaosCarnival
                 // If not explicitly set, auto-detect if we are running a second instance of the game
                 if (!couldBeAlt)
                 {
-                    var me = System.Diagnostics.Process.GetCurrentProcess();
+                    using var me = System.Diagnostics.Process.GetCurrentProcess();
                     var all = System.Diagnostics.Process.GetProcessesByName("REPO");
                     if (all.Length > 1)
                     {
@@ -460,6 +460,7 @@ namespace ChaosCarnival
                             couldBeAlt = true;
                         }
                     }
+                    foreach (var p in all) p.Dispose();
                 }
 
                 if (couldBeAlt)

@@ -10,12 +10,14 @@ namespace ChaosCarnival
         public static Vector3 Anchor { get; private set; } = Vector3.zero;
         private static float _pendingTimer = -1f;
         private static bool _placedCursed, _placedLottery, _placedCustoms;
+        private static bool _placedCables, _placedGun, _placedPowerUp, _placedBox;
 
         // Called host-side when a round activates with Test Mode on.
         public static void QueuePlacement()
         {
             if (!On || !Net.IsAuthority) return;
             _placedCursed = false; _placedLottery = false; _placedCustoms = false;
+            _placedCables = false; _placedGun = false; _placedPowerUp = false; _placedBox = false;
             _pendingTimer = 2f;
         }
 
@@ -54,18 +56,24 @@ namespace ChaosCarnival
             // Weenie hiding box) → spawned via REPOLib's item registry at the anchor.
             if (!_placedCustoms)
             {
-                // Only one Portal Gun and one hiding box count toward success; the second Portal
-                // Gun and the extraction-point box are dropped again on every retry until the four
-                // tracked spawns all succeed.
-                bool ok1 = SpawnCustomItem("Jumper Cables", Anchor + Vector3.back * 1.2f + Vector3.up * 0.6f);
-                bool ok2 = SpawnCustomItem("Portal Gun", Anchor + Vector3.back * 2.0f + Vector3.left * 0.5f + Vector3.up * 0.6f);
-                SpawnCustomItem("Portal Gun", Anchor + Vector3.back * 2.0f + Vector3.right * 0.5f + Vector3.up * 0.6f);
-                bool ok3 = SpawnCustomItem("Chaos Power-Up", Anchor + Vector3.back * 2.8f + Vector3.up * 0.6f);
-                bool ok4 = SpawnCustomItem("Weenie hiding box", Anchor + Vector3.right * 1.5f + Vector3.up * 0.6f);
-                // Also right outside the truck exit — easy to find.
-                var ext = Object.FindObjectOfType<ExtractionPoint>();
-                if (ext != null) SpawnCustomItem("Weenie hiding box", ext.transform.position + Vector3.right * 2.5f + Vector3.up * 1.0f);
-                if (ok1 && ok2 && ok3 && ok4) _placedCustoms = true;
+                // Only one Portal Gun and one hiding box count toward success; each tracked spawn
+                // that landed is not dropped again, and the second Portal Gun and the
+                // extraction-point box are retried with the first of their kind.
+                if (!_placedCables) _placedCables = SpawnCustomItem("Jumper Cables", Anchor + Vector3.back * 1.2f + Vector3.up * 0.6f);
+                if (!_placedGun)
+                {
+                    _placedGun = SpawnCustomItem("Portal Gun", Anchor + Vector3.back * 2.0f + Vector3.left * 0.5f + Vector3.up * 0.6f);
+                    SpawnCustomItem("Portal Gun", Anchor + Vector3.back * 2.0f + Vector3.right * 0.5f + Vector3.up * 0.6f);
+                }
+                if (!_placedPowerUp) _placedPowerUp = SpawnCustomItem("Chaos Power-Up", Anchor + Vector3.back * 2.8f + Vector3.up * 0.6f);
+                if (!_placedBox)
+                {
+                    _placedBox = SpawnCustomItem("Weenie hiding box", Anchor + Vector3.right * 1.5f + Vector3.up * 0.6f);
+                    // Also right outside the truck exit — easy to find.
+                    var ext = Object.FindObjectOfType<ExtractionPoint>();
+                    if (ext != null) SpawnCustomItem("Weenie hiding box", ext.transform.position + Vector3.right * 2.5f + Vector3.up * 1.0f);
+                }
+                if (_placedCables && _placedGun && _placedPowerUp && _placedBox) _placedCustoms = true;
             }
         }
 

@@ -127,3 +127,33 @@ public class LotteryMeltdownTests
         Assert.Equal(new[] { 1 }, Values(output, Num(output, @"Barker token spawned \(view (\d+)\)")));
     }
 }
+
+[Collection("in-process")]
+public class MeltdownRuleTests
+{
+    [Fact]
+    public void AContrabandStartingUnder250DollarsStillMeltsTenDollarsASecondToItsFloor()
+    {
+        InProcess.Start();
+        ChaosCarnival.Plugin.CfgEnabled.Value = ChaosCarnival.Plugin.CfgMeltdown.Value = true;
+        ChaosCarnival.Plugin.CfgFeatureChance.Value = 1f;
+        var valuables = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
+        var before = valuables.Select(v => (v.dollarValueOriginal, v.dollarValueCurrent)).ToArray();
+        foreach (var v in valuables) v.dollarValueOriginal = 100;
+        ChaosCarnival.Net.State.MeltdownViewID = -1;
+        try
+        {
+            // $100 starts at $150: a 2 % step of $3 used to round back to $150 every second.
+            InProcess.Capture(() => { ChaosCarnival.Features.Meltdown.HostRoundSetup(); InProcess.Wait(150f); });
+
+            Assert.True(ChaosCarnival.Net.State.MeltdownLocked);
+            Assert.Equal(8f, ChaosCarnival.Net.State.MeltdownValue);
+        }
+        finally
+        {
+            ChaosCarnival.Features.Meltdown.HostRoundEnd();
+            ChaosCarnival.Net.State.MeltdownViewID = -1;
+            for (int i = 0; i < valuables.Length; i++) (valuables[i].dollarValueOriginal, valuables[i].dollarValueCurrent) = before[i];
+        }
+    }
+}

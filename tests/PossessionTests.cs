@@ -45,6 +45,15 @@ public class PossessionTests
     }
 
     [Fact]
+    public void AnotherClientsPossessionLeavesThisClientsControllerShown()
+    {
+        string output = Example.Run("grab Bob 12; wait 1; look", PossessionOnly, "--multiplayer");
+
+        Assert.Contains("| body hidden", Line(output, "Bob view"));
+        Assert.DoesNotContain("controller hidden", Line(output, "Alice view"));
+    }
+
+    [Fact]
     public void TheTimerTurnsRedCallsTheMilestonesAndKillsThePlayerAtZero()
     {
         string[] parts = Example.Run("grab Alice 12; wait 249.5; hud; wait 0.1; hud; wait 50; look; wait 1; look; hud",

@@ -34,6 +34,15 @@ public class PowerUpWeenieTests
     }
 
     [Fact]
+    public void ASecondPackUsedDuringABuffTakesBackTheFirstHoldersWings()
+    {
+        string output = Example.Run("buy \"Chaos Power-Up\" Alice; buy \"Chaos Power-Up\" Bob; use Alice 14; wait 0.2; use Bob 15; wait 31; look", Stocked);
+
+        Assert.Contains("[Power-Up] Bob is RED HOT", output);
+        Assert.DoesNotContain("| wings", output.Substring(output.IndexOf("> wait 31")));
+    }
+
+    [Fact]
     public void TheWeenieBoxHidesACrawlingPlayerWithinItsRadiusForFifteenMinutes()
     {
         // The cart lands 1.5 m before Alice, at (1,0.5,1.5); she crawls 2.16 m from it, then 4.30 m (Radius 4).

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using ChaosCarnival;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -128,6 +129,12 @@ public class SyncInProcessTests
         try
         {
             Net.EnsureReady();
+            // The host keeps its own state when its echoed snapshot comes back.
+            InProcess.Capture(() => Receive(180, new object[] { Magic, (byte)1, probe }));
+            Assert.Same(saved, Net.State);
+            // From here this process is a client (actor 2) of master actor 1.
+            typeof(PhotonNetwork).GetField("_master", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Photon.Realtime.Player { ActorNumber = 1 });
+            PhotonNetwork.LocalPlayer.ActorNumber = 2;
             string log = InProcess.Capture(() =>
             {
                 Receive(181, new object[] { Magic, (byte)1, probe });

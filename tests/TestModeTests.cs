@@ -60,3 +60,31 @@ public class TestModeTests
         Assert.Equal(2, output.Split('\n').Count(l => l == "loot budget: " + budget));
     }
 }
+
+[Collection("in-process")]
+public class TestModeRuleTests
+{
+    [Fact]
+    public void AnItemThatFailsToSpawnIsRetriedAloneAndTheOthersAreDroppedOnce()
+    {
+        var powerUp = ShopItemTests.Registered("Chaos Power-Up");
+        var before = UnityEngine.Object.FindObjectsOfType<ItemAttributes>();
+        powerUp.itemName = "Renamed Power-Up";
+        ChaosCarnival.Plugin.CfgTestMode.Value = true;
+        try
+        {
+            ChaosCarnival.TestMode.QueuePlacement();
+            string log = InProcess.Capture(() => InProcess.Wait(5f));
+
+            Assert.Single(log.Split('\n'), l => l.Contains("[Test] Dropped \"Jumper Cables\" at spawn."));
+            Assert.Equal(2, log.Split('\n').Count(l => l.Contains("[Test] Dropped \"Portal Gun\" at spawn.")));
+        }
+        finally
+        {
+            ChaosCarnival.Plugin.CfgTestMode.Value = false;
+            powerUp.itemName = "Chaos Power-Up";
+            foreach (var a in UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Except(before)) UnityEngine.Object.Destroy(a.gameObject);
+            InProcess.Wait(1f / 30f);
+        }
+    }
+}

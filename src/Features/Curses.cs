@@ -1042,9 +1042,11 @@ namespace ChaosCarnival.Features
                 }
                 string lightName = light.name.ToLowerInvariant();
                 string transformName = lightTransform.name.ToLowerInvariant();
+                // The local controller and camera belong to the possessed player only on their own
+                // client.
                 bool playerBound = lightTransform.IsChildOf(possessed.transform)
-                    || (PlayerController.instance != null && lightTransform.IsChildOf(PlayerController.instance.transform))
-                    || (Camera.main != null && lightTransform.IsChildOf(Camera.main.transform));
+                    || (isLocal && PlayerController.instance != null && lightTransform.IsChildOf(PlayerController.instance.transform))
+                    || (isLocal && Camera.main != null && lightTransform.IsChildOf(Camera.main.transform));
                 bool lampLike = lightName.Contains("flash") || lightName.Contains("spot") || lightName.Contains("lamp")
                     || transformName.Contains("flash") || transformName.Contains("spot") || transformName.Contains("lamp");
                 // Intensity is set to zero as well as the light being disabled, across the whole
@@ -1064,10 +1066,10 @@ namespace ChaosCarnival.Features
                 }
             }
 
-            // Hide the possessed body, the local controller and anything being held.
+            // Hide the possessed body, their controller on their own client and anything being held.
             var hidden = new List<Renderer>();
             hidden.AddRange(possessed.GetComponentsInChildren<Renderer>(true));
-            if (PlayerController.instance != null)
+            if (isLocal && PlayerController.instance != null)
             {
                 hidden.AddRange(PlayerController.instance.GetComponentsInChildren<Renderer>(true));
             }

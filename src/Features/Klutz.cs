@@ -258,6 +258,8 @@ namespace ChaosCarnival.Features
                         // 0.24 × the configured scale; the default 2 gives a 0.48 sphere.
                         float scale = Plugin.CfgNoseScale.Value;
                         nose.transform.localScale = new Vector3(0.24f, 0.24f, 0.24f) * scale;
+                        // Already scaled: the marker keeps ScaleNoseTick from scaling it again.
+                        new GameObject(ScaleMarker).transform.SetParent(nose.transform, false);
                         var mat = new Material(Shader.Find("Sprites/Default"));
                         mat.color = new Color(1f, 0.05f, 0.05f, 1f);
                         nose.GetComponent<Renderer>().material = mat;

@@ -80,13 +80,12 @@ namespace ChaosCarnival.Features
             if (hauled != null) inHaulList = hauled.Contains(go);
 
             bool extractionDone = false;
-            var ext = Object.FindObjectOfType<ExtractionPoint>();
-            if (ext != null)
+            foreach (var ext in Object.FindObjectsOfType<ExtractionPoint>())
             {
                 var st = ext.GetField<ExtractionPoint.State>("currentState");
-                // Cash-out needs the item in the haul list and the extraction point in Complete,
+                // Cash-out needs the item in the haul list and an extraction point in Complete,
                 // Cart or Win; being hauled alone is not enough.
-                extractionDone = st == ExtractionPoint.State.Complete || st == ExtractionPoint.State.Cart || st == ExtractionPoint.State.Win;
+                extractionDone |= st == ExtractionPoint.State.Complete || st == ExtractionPoint.State.Cart || st == ExtractionPoint.State.Win;
             }
 
             if (inHaulList && extractionDone)

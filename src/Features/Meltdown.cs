@@ -87,10 +87,10 @@ namespace ChaosCarnival.Features
             // Decay 2% of the start value per second. Floor at 5% so it never
             // melts down completely.
             float floor = Mathf.Round(_startValue * 0.05f);
-            // The step is 2% of the start value, rounded to $10, never below the floor. For a
-            // $1,500 start the value goes 1470, 1440, ... down to the $80 floor (75 rounded to 10
-            // gives 80, which beats the $75 floor).
-            float nv = Mathf.Max(floor, Mathf.Round((s.MeltdownValue - (_startValue * 0.02f)) / 10f) * 10f);
+            // The step is 2% of the start value but at least $10, rounded to $10, never below the
+            // floor. For a $1,500 start the value goes 1470, 1440, ... down to the $80 floor (75
+            // rounded to 10 gives 80, which beats the $75 floor); a $150 start goes 140, 130, ...
+            float nv = Mathf.Max(floor, Mathf.Round((s.MeltdownValue - Mathf.Max(10f, _startValue * 0.02f)) / 10f) * 10f);
             s.MeltdownValue = nv;
             SetValueNetworked(v, nv);
             Net.MarkDirty();

@@ -553,6 +553,7 @@ namespace ChaosCarnival.Features
                 // A render texture must be released and destroyed, or its GPU memory stays held.
                 if (RenderTex != null) { RenderTex.Release(); UnityEngine.Object.Destroy(RenderTex); }
                 if (Root != null) UnityEngine.Object.Destroy(Root);
+                if (Mat != null) UnityEngine.Object.Destroy(Mat);
             }
         }
     }

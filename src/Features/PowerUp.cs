@@ -42,6 +42,11 @@ namespace ChaosCarnival.Features
             {
                 PhotonView wpv = who.GetComponent<PhotonView>();
                 string name = Fx.GetField<string>(who, "playerName") ?? "Someone";
+                // A pack used while another buff runs first takes back the wings that buff granted,
+                // since only one holder's grant is remembered.
+                if (_appliedWingsDelta != 0 && PunManager.instance != null && !string.IsNullOrEmpty(_steamID))
+                    PunManager.instance.UpgradePlayerTumbleWings(_steamID, -_appliedWingsDelta);
+                _appliedWingsDelta = 0;
                 // PunManager's per-player level API is keyed by steamID, not name.
                 _steamID = Fx.GetField<string>(who, "steamID") ?? "";
 
