@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using ChaosCarnival;
+using ChaosCarnival.Features;
 using Xunit;
 
 public class LotteryMeltdownTests
@@ -135,24 +137,24 @@ public class MeltdownRuleTests
     public void AContrabandStartingUnder250DollarsStillMeltsTenDollarsASecondToItsFloor()
     {
         InProcess.Start();
-        ChaosCarnival.Plugin.CfgEnabled.Value = ChaosCarnival.Plugin.CfgMeltdown.Value = true;
-        ChaosCarnival.Plugin.CfgFeatureChance.Value = 1f;
+        Plugin.CfgEnabled.Value = Plugin.CfgMeltdown.Value = true;
+        Plugin.CfgFeatureChance.Value = 1f;
         var valuables = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
         var before = valuables.Select(v => (v.dollarValueOriginal, v.dollarValueCurrent)).ToArray();
         foreach (var v in valuables) v.dollarValueOriginal = 100;
-        ChaosCarnival.Net.State.MeltdownViewID = -1;
+        Net.State.MeltdownViewID = -1;
         try
         {
             // $100 starts at $150: a 2 % step of $3 used to round back to $150 every second.
-            InProcess.Capture(() => { ChaosCarnival.Features.Meltdown.HostRoundSetup(); InProcess.Wait(150f); });
+            InProcess.Capture(() => { Meltdown.HostRoundSetup(); InProcess.Wait(150f); });
 
-            Assert.True(ChaosCarnival.Net.State.MeltdownLocked);
-            Assert.Equal(8f, ChaosCarnival.Net.State.MeltdownValue);
+            Assert.True(Net.State.MeltdownLocked);
+            Assert.Equal(8f, Net.State.MeltdownValue);
         }
         finally
         {
-            ChaosCarnival.Features.Meltdown.HostRoundEnd();
-            ChaosCarnival.Net.State.MeltdownViewID = -1;
+            Meltdown.HostRoundEnd();
+            Net.State.MeltdownViewID = -1;
             for (int i = 0; i < valuables.Length; i++) (valuables[i].dollarValueOriginal, valuables[i].dollarValueCurrent) = before[i];
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ChaosCarnival;
 using Xunit;
 
 public class TestModeTests
@@ -70,10 +71,10 @@ public class TestModeRuleTests
         var powerUp = ShopItemTests.Registered("Chaos Power-Up");
         var before = UnityEngine.Object.FindObjectsOfType<ItemAttributes>();
         powerUp.itemName = "Renamed Power-Up";
-        ChaosCarnival.Plugin.CfgTestMode.Value = true;
+        Plugin.CfgTestMode.Value = true;
         try
         {
-            ChaosCarnival.TestMode.QueuePlacement();
+            TestMode.QueuePlacement();
             string log = InProcess.Capture(() => InProcess.Wait(5f));
 
             Assert.Single(log.Split('\n'), l => l.Contains("[Test] Dropped \"Jumper Cables\" at spawn."));
@@ -81,7 +82,7 @@ public class TestModeRuleTests
         }
         finally
         {
-            ChaosCarnival.Plugin.CfgTestMode.Value = false;
+            Plugin.CfgTestMode.Value = false;
             powerUp.itemName = "Chaos Power-Up";
             foreach (var a in UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Except(before)) UnityEngine.Object.Destroy(a.gameObject);
             InProcess.Wait(1f / 30f);
