@@ -269,7 +269,7 @@ namespace ChaosCarnival
                 string playerName = (PhotonNetwork.LocalPlayer != null && !string.IsNullOrEmpty(PhotonNetwork.NickName)) 
                     ? PhotonNetwork.NickName 
                     : "LocalPlayer";
-                string version = "1.0.38";
+                string version = PluginInfo.VERSION;
                 string klutzStatus = string.IsNullOrEmpty(State.KlutzName) ? "None" : State.KlutzName;
                 // This assumes PortalData stores seven values per portal. For example, a length of
                 // 14 gives 2.

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace ChaosCarnival
 {
-    [BepInPlugin("com.chaoscarnival.repo", "ChaosCarnival", "1.0.38")]
+    [BepInPlugin(PluginInfo.GUID, PluginInfo.NAME, PluginInfo.VERSION)]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
@@ -109,11 +109,11 @@ namespace ChaosCarnival
             SoundBank.Bootstrap();
             Net.Init();
             Roulette.Init();
-            _harmony = new Harmony("com.chaoscarnival.repo");
+            _harmony = new Harmony(PluginInfo.GUID);
             // Only the Patches class is scanned, so any patch method kept in another class will
             // not be applied.
             _harmony.PatchAll(typeof(Patches));
-            Log.LogInfo($"ChaosCarnival v1.0.38 loaded. Enabled={Enabled}");
+            Log.LogInfo($"{PluginInfo.NAME} v{PluginInfo.VERSION} loaded. Enabled={Enabled}");
         }
 
         // A level in the adventure (not the menu, not the truck/shop)

@@ -7,6 +7,6 @@ namespace ChaosCarnival
         /// </summary>
         public const string GUID = "com.chaoscarnival.repo";
         public const string NAME = "ChaosCarnival";
-        public const string VERSION = "1.0.28";
+        public const string VERSION = "1.0.38";
     }
 }
