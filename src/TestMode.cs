@@ -1,3 +1,4 @@
+using ChaosCarnival.Features;
 using UnityEngine;
 
 namespace ChaosCarnival
@@ -59,19 +60,19 @@ namespace ChaosCarnival
                 // Only one Portal Gun and one hiding box count toward success; each tracked spawn
                 // that landed is not dropped again, and the second Portal Gun and the
                 // extraction-point box are retried with the first of their kind.
-                if (!_placedCables) _placedCables = SpawnCustomItem("Jumper Cables", Anchor + Vector3.back * 1.2f + Vector3.up * 0.6f);
+                if (!_placedCables) _placedCables = SpawnCustomItem(CustomItems.JumperCablesName, Anchor + Vector3.back * 1.2f + Vector3.up * 0.6f);
                 if (!_placedGun)
                 {
-                    _placedGun = SpawnCustomItem("Portal Gun", Anchor + Vector3.back * 2.0f + Vector3.left * 0.5f + Vector3.up * 0.6f);
-                    SpawnCustomItem("Portal Gun", Anchor + Vector3.back * 2.0f + Vector3.right * 0.5f + Vector3.up * 0.6f);
+                    _placedGun = SpawnCustomItem(CustomItems.PortalGunName, Anchor + Vector3.back * 2.0f + Vector3.left * 0.5f + Vector3.up * 0.6f);
+                    SpawnCustomItem(CustomItems.PortalGunName, Anchor + Vector3.back * 2.0f + Vector3.right * 0.5f + Vector3.up * 0.6f);
                 }
-                if (!_placedPowerUp) _placedPowerUp = SpawnCustomItem("Chaos Power-Up", Anchor + Vector3.back * 2.8f + Vector3.up * 0.6f);
+                if (!_placedPowerUp) _placedPowerUp = SpawnCustomItem(CustomItems.PowerUpName, Anchor + Vector3.back * 2.8f + Vector3.up * 0.6f);
                 if (!_placedBox)
                 {
-                    _placedBox = SpawnCustomItem("Weenie hiding box", Anchor + Vector3.right * 1.5f + Vector3.up * 0.6f);
+                    _placedBox = SpawnCustomItem(CustomItems.WeenieBoxName, Anchor + Vector3.right * 1.5f + Vector3.up * 0.6f);
                     // Also right outside the truck exit — easy to find.
                     var ext = Object.FindObjectOfType<ExtractionPoint>();
-                    if (ext != null) SpawnCustomItem("Weenie hiding box", ext.transform.position + Vector3.right * 2.5f + Vector3.up * 1.0f);
+                    if (ext != null) SpawnCustomItem(CustomItems.WeenieBoxName, ext.transform.position + Vector3.right * 2.5f + Vector3.up * 1.0f);
                 }
                 if (_placedCables && _placedGun && _placedPowerUp && _placedBox) _placedCustoms = true;
             }

@@ -182,7 +182,7 @@ namespace ChaosCarnival.Features
                     // The add-on's own objects, named with the ChaosCarnival prefix, are skipped.
                     // This prefix check already covers the GlowLight name below.
                     if (go.name.StartsWith("ChaosCarnival")) continue;
-                    if (go.name == "ChaosCarnival.GlowLight") continue;
+                    if (go.name == Fx.GlowLightName) continue;
                     // Player-owned lights stay on but flicker — not just the local one,
                     // ALL body-cam and flashlight lights.
                     if (go.GetComponentInParent<PlayerAvatar>() != null

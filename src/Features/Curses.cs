@@ -1031,7 +1031,7 @@ namespace ChaosCarnival.Features
             {
                 // Glow lights from this add-on and the clown nose light are exempt, so curse and
                 // aura visuals stay lit.
-                if (light == null || light.name.Contains("CustomClownNose") || light.name.Contains("ChaosCarnival.GlowLight"))
+                if (light == null || light.name.Contains("CustomClownNose") || light.name.Contains(Fx.GlowLightName))
                 {
                     continue;
                 }

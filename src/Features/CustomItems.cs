@@ -526,7 +526,7 @@ namespace ChaosCarnival.Features
         private static void RegisterWeenieBox(Item template)
         {
             // Min and max are both 10000, so the price is fixed.
-            _weenieItem = RegisterClone(template, WeenieBoxName, "Item Weenie Box", "Deployable hiding box. Fits in inventory. Press use to deploy a cart. Squat flat inside to become invisible. Lasts 15 minutes.", new Color(1f, 0.4f, 0.6f), 10000, 10000);
+            _weenieItem = RegisterClone(template, WeenieBoxName, "Item Weenie Box", "Deployable hiding box. Fits in inventory. Press use to deploy a cart. Squat flat inside to become invisible. Lasts 15 minutes.", WeenieBox.WeeniePink, 10000, 10000);
         }
     }
 }

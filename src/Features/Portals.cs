@@ -62,7 +62,7 @@ namespace ChaosCarnival.Features
             ItemAttributes att = gun.GetComponent<ItemAttributes>();
             // Only guns whose item name is exactly "Portal Gun" make portals; other guns return
             // here.
-            if (att == null || att.item == null || att.item.itemName != "Portal Gun") return;
+            if (att == null || att.item == null || att.item.itemName != CustomItems.PortalGunName) return;
 
             PhotonView gunPV = gun.GetComponent<PhotonView>();
             int gunID = gunPV != null ? gunPV.ViewID : 0;

@@ -25,7 +25,7 @@ namespace ChaosCarnival.Features
         {
             if (!On) return false;
             ItemAttributes ia = Fx.GetField<ItemAttributes>(pack, "itemAttributes");
-            if (ia == null || ia.item == null || ia.item.itemName != "Chaos Power-Up") return false;
+            if (ia == null || ia.item == null || ia.item.itemName != CustomItems.PowerUpName) return false;
             // Clients still return true so the generic pack handling never runs on them. Only the
             // host applies the heal, the upgrade and the consumption.
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return true;
@@ -144,7 +144,7 @@ namespace ChaosCarnival.Features
                 if (it == null || it.disabled) continue;
                 if (it.itemType != SemiFunc.itemType.gun && it.itemType != SemiFunc.itemType.melee
                     && it.itemType != SemiFunc.itemType.explosive) continue;
-                if (it.itemName == "Portal Gun") continue;
+                if (it.itemName == CustomItems.PortalGunName) continue;
                 weapons.Add(it);
             }
             // With no eligible weapon, nothing is spawned and the rest of the activation carries

@@ -206,7 +206,7 @@ namespace ChaosCarnival.Features
         }
 
         private static void Chat(string msg) { if (ChatManager.instance != null) ChatManager.instance.ForceSendMessage(msg); }
-        private static readonly Color WeeniePink = new Color(1f, 0.4f, 0.6f);
+        internal static readonly Color WeeniePink = new Color(1f, 0.4f, 0.6f);
     }
 
     public class WeenieBoxController : MonoBehaviour
@@ -276,7 +276,7 @@ namespace ChaosCarnival.Features
                 Plugin.Log.LogWarning($"[WeenieBox] Failed loading custom WeenieBox.obj: {e.Message}");
             }
 
-            Fx.Glow(gameObject, new Color(1f, 0.4f, 0.6f), 0.35f, 5f, 1.5f);
+            Fx.Glow(gameObject, WeenieBox.WeeniePink, 0.35f, 5f, 1.5f);
         }
 
         private void Update()
@@ -284,7 +284,7 @@ namespace ChaosCarnival.Features
             _lifetime -= Time.deltaTime;
             if (_lifetime <= 0f)
             {
-                Fx.Poof(transform.position, new Color(1f, 0.4f, 0.6f), 30);
+                Fx.Poof(transform.position, WeenieBox.WeeniePink, 30);
                 // Only the master client destroys the networked cart; other clients wait for that
                 // destroy, which also lets the host prune the ID.
                 if (PhotonNetwork.IsMasterClient) PhotonNetwork.Destroy(gameObject);
