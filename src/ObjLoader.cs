@@ -28,33 +28,33 @@ namespace ChaosCarnival
                 string dir = "";
                 try
                 {
-                    var asmLoc = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                    var asmLoc = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     if (!string.IsNullOrEmpty(asmLoc))
                     {
-                        dir = System.IO.Path.Combine(asmLoc, "assets");
+                        dir = Path.Combine(asmLoc, "assets");
                     }
                 }
                 catch { }
 
-                if (string.IsNullOrEmpty(dir) || !System.IO.Directory.Exists(dir))
+                if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
                 {
-                    dir = System.IO.Path.Combine(BepInEx.Paths.PluginPath, "CalveBex-ChaosCarnival", "assets");
+                    dir = Path.Combine(BepInEx.Paths.PluginPath, "CalveBex-ChaosCarnival", "assets");
                 }
 
-                if (!System.IO.Directory.Exists(dir))
+                if (!Directory.Exists(dir))
                 {
-                    dir = System.IO.Path.Combine(BepInEx.Paths.PluginPath, "ChaosCarnival", "assets");
+                    dir = Path.Combine(BepInEx.Paths.PluginPath, "ChaosCarnival", "assets");
                 }
 
-                if (!System.IO.Directory.Exists(dir))
+                if (!Directory.Exists(dir))
                 {
                     // Search all plugin subdirectories for an "assets" folder that holds "models".
                     try
                     {
-                        var foundDirs = System.IO.Directory.GetDirectories(BepInEx.Paths.PluginPath, "assets", System.IO.SearchOption.AllDirectories);
+                        var foundDirs = Directory.GetDirectories(BepInEx.Paths.PluginPath, "assets", SearchOption.AllDirectories);
                         foreach (var fd in foundDirs)
                         {
-                            if (System.IO.Directory.Exists(System.IO.Path.Combine(fd, "models")))
+                            if (Directory.Exists(Path.Combine(fd, "models")))
                             {
                                 dir = fd;
                                 break;

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
@@ -9,10 +11,10 @@ namespace ChaosCarnival
 {
     public static class Patches
     {
-        private static readonly System.Reflection.FieldInfo NameplateText = HarmonyLib.AccessTools.Field(typeof(WorldSpaceUIPlayerName), "text");
-        private static readonly System.Reflection.FieldInfo NameplateAvatar = HarmonyLib.AccessTools.Field(typeof(WorldSpaceUIPlayerName), "playerAvatar");
-        private static readonly System.Reflection.FieldInfo LastPlayerGrabbing = HarmonyLib.AccessTools.Field(typeof(PhysGrabObject), "lastPlayerGrabbing");
-        private static readonly System.Reflection.FieldInfo TotalMaxValueField = HarmonyLib.AccessTools.Field(typeof(ValuableDirector), "totalMaxValue");
+        private static readonly FieldInfo NameplateText = AccessTools.Field(typeof(WorldSpaceUIPlayerName), "text");
+        private static readonly FieldInfo NameplateAvatar = AccessTools.Field(typeof(WorldSpaceUIPlayerName), "playerAvatar");
+        private static readonly FieldInfo LastPlayerGrabbing = AccessTools.Field(typeof(PhysGrabObject), "lastPlayerGrabbing");
+        private static readonly FieldInfo TotalMaxValueField = AccessTools.Field(typeof(ValuableDirector), "totalMaxValue");
 
         // ---- round lifecycle --------------------------------------------
         // Fires after a level's valuables are placed.
@@ -51,7 +53,7 @@ namespace ChaosCarnival
             {
                 // Runs before every SpawnValuable call, so the budget is raised again even if the
                 // game lowers it between spawns.
-                if (!Plugin.Enabled || Plugin.CfgUncapLoot.Value == false) return; // "UncapLoot" toggle
+                if (!Plugin.Enabled || !Plugin.CfgUncapLoot.Value) return; // "RemoveValueCap" setting
                 // A missing field leaves the vanilla budget in place.
                 if (TotalMaxValueField != null)
                     TotalMaxValueField.SetValue(__instance, 9999999f);
@@ -140,8 +142,7 @@ namespace ChaosCarnival
                     }
                     if (string.IsNullOrEmpty(holder) && LastPlayerGrabbing != null)
                     {
-                        object lastGrabbing = LastPlayerGrabbing.GetValue(___physGrabObject);
-                        var pa = lastGrabbing as PlayerAvatar;
+                        var pa = LastPlayerGrabbing.GetValue(___physGrabObject) as PlayerAvatar;
                         if (pa != null)
                             holder = Fx.GetField<string>(pa, "playerName");
                     }
@@ -166,10 +167,8 @@ namespace ChaosCarnival
                 {
                     // Either field may be missing or of another type; DecorateNameplate is then
                     // handed null.
-                    object textObj = NameplateText?.GetValue(__instance);
-                    var tmp = textObj as TMPro.TextMeshProUGUI;
-                    object avatarObj = NameplateAvatar?.GetValue(__instance);
-                    var avatar = avatarObj as PlayerAvatar;
+                    var tmp = NameplateText?.GetValue(__instance) as TMPro.TextMeshProUGUI;
+                    var avatar = NameplateAvatar?.GetValue(__instance) as PlayerAvatar;
                     Klutz.DecorateNameplate(tmp, avatar);
                 }
             }
@@ -225,7 +224,7 @@ namespace ChaosCarnival
             try
             {
                 // Runs as a prefix, so index 0 is still the item about to be destroyed.
-                var list = RoundDirector.instance != null ? Fx.GetField<System.Collections.Generic.List<UnityEngine.GameObject>>(RoundDirector.instance, "dollarHaulList") : null;
+                var list = RoundDirector.instance != null ? Fx.GetField<List<GameObject>>(RoundDirector.instance, "dollarHaulList") : null;
                 if (list != null && list.Count > 0)
                 {
                     var targetGo = list[0];
@@ -278,7 +277,7 @@ namespace ChaosCarnival
                     var targetGo = Net.FindViewObject(Net.State.CursedViewID);
                     if (targetGo != null)
                     {
-                        var list = RoundDirector.instance != null ? Fx.GetField<System.Collections.Generic.List<UnityEngine.GameObject>>(RoundDirector.instance, "dollarHaulList") : null;
+                        var list = RoundDirector.instance != null ? Fx.GetField<List<GameObject>>(RoundDirector.instance, "dollarHaulList") : null;
                         if (list != null && list.Contains(targetGo))
                         {
                             Curses.RestorePossession();
@@ -320,9 +319,9 @@ namespace ChaosCarnival
             {
                 // The first consumable that handles the pack's use wins, and vanilla Update is
                 // skipped for that frame.
-                if (Features.JumperCables.HandleUse(__instance)) return false;
-                if (Features.PowerUp.HandleUse(__instance)) return false;
-                if (Features.WeenieBox.HandleUse(__instance)) return false;
+                if (JumperCables.HandleUse(__instance)) return false;
+                if (PowerUp.HandleUse(__instance)) return false;
+                if (WeenieBox.HandleUse(__instance)) return false;
                 return true;
             }
             catch (Exception e)
@@ -339,7 +338,7 @@ namespace ChaosCarnival
         public static void OnGnomeDirectorUpdate()
         {
             // Runs after every gnome director update, so goblins are retargeted each frame.
-            try { ChaosCarnival.Features.Curses.HostRetargetGoblins(); } catch { }
+            try { Curses.HostRetargetGoblins(); } catch { }
         }
 
         /// <summary>
@@ -415,19 +414,19 @@ namespace ChaosCarnival
         {
             try
             {
-                if (!ChaosCarnival.Plugin.Enabled)
+                if (!Plugin.Enabled)
                 {
                     return;
                 }
 
                 // Check if --alt-user is provided
-                var args = System.Environment.GetCommandLineArgs();
+                var args = Environment.GetCommandLineArgs();
                 bool couldBeAlt = false;
                 foreach (var arg in args)
                 {
-                    if (arg.Equals("--alt-user", System.StringComparison.OrdinalIgnoreCase) ||
-                        arg.Equals("--client2", System.StringComparison.OrdinalIgnoreCase) ||
-                        arg.Equals("-client2", System.StringComparison.OrdinalIgnoreCase))
+                    if (arg.Equals("--alt-user", StringComparison.OrdinalIgnoreCase) ||
+                        arg.Equals("--client2", StringComparison.OrdinalIgnoreCase) ||
+                        arg.Equals("-client2", StringComparison.OrdinalIgnoreCase))
                     {
                         couldBeAlt = true;
                         break;
@@ -465,28 +464,28 @@ namespace ChaosCarnival
 
                 if (couldBeAlt)
                 {
-                    if (Photon.Pun.PhotonNetwork.AuthValues == null) Photon.Pun.PhotonNetwork.AuthValues = new Photon.Realtime.AuthenticationValues();
+                    if (PhotonNetwork.AuthValues == null) PhotonNetwork.AuthValues = new AuthenticationValues();
                     
-                    string currentUserId = Photon.Pun.PhotonNetwork.AuthValues.UserId;
+                    string currentUserId = PhotonNetwork.AuthValues.UserId;
                     if (string.IsNullOrEmpty(currentUserId))
                     {
                         // With no id yet, a random id is made so the alternate client still gets
                         // one distinct from the primary's.
-                        currentUserId = "Client2_" + System.Guid.NewGuid().ToString().Substring(0, 8);
+                        currentUserId = "Client2_" + Guid.NewGuid().ToString().Substring(0, 8);
                     }
 
                     // The "_2" suffix is added once; the check keeps repeated calls from both
                     // hooks from growing the id to "_2_2".
                     if (!currentUserId.EndsWith("_2"))
                     {
-                        Photon.Pun.PhotonNetwork.AuthValues.UserId = currentUserId + "_2";
-                        ChaosCarnival.Plugin.Log.LogInfo($"[MultiInstance] Secondary client detected! Adjusted Photon UserId to \"{Photon.Pun.PhotonNetwork.AuthValues.UserId}\". Dual-client multiplayer enabled!");
+                        PhotonNetwork.AuthValues.UserId = currentUserId + "_2";
+                        Plugin.Log.LogInfo($"[MultiInstance] Secondary client detected! Adjusted Photon UserId to \"{PhotonNetwork.AuthValues.UserId}\". Dual-client multiplayer enabled!");
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                ChaosCarnival.Plugin.Log.LogWarning($"[MultiInstance] Error in EnsureClient2UserId: {ex.Message}");
+                Plugin.Log.LogWarning($"[MultiInstance] Error in EnsureClient2UserId: {ex.Message}");
             }
         }
     }

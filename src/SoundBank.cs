@@ -1,5 +1,7 @@
 using System;
-using System.Collections; using System.Collections.Generic; using System.IO;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -99,12 +101,11 @@ namespace ChaosCarnival
         private void LoadFolder(string dir, List<AudioClip> into, string folderName)
         {
             if (!Directory.Exists(dir)) return;
-            
-            // Sort so that .wav files come first.
+
             string[] files = Directory.GetFiles(dir, "*.*");
             // WAV files sort first so that a WAV wins over another file with the same base name.
             // Only WAV files are decoded here, so OGG and MP3 files only log a warning.
-            System.Array.Sort(files, (a, b) => {
+            Array.Sort(files, (a, b) => {
                 string extA = Path.GetExtension(a).ToLowerInvariant();
                 string extB = Path.GetExtension(b).ToLowerInvariant();
                 bool isWavA = extA == ".wav";
@@ -235,8 +236,7 @@ namespace ChaosCarnival
                         {
                             // 32-bit data is read as IEEE float, so 32-bit integer PCM would come
                             // out as garbage.
-                            float val = BitConverter.ToSingle(bytes, i);
-                            data[idx++] = val;
+                            data[idx++] = BitConverter.ToSingle(bytes, i);
                         }
                     }
                     else if (bitDepth == 8)

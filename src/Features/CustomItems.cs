@@ -79,7 +79,7 @@ namespace ChaosCarnival.Features
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.Log.LogWarning($"[CustomItems] PopulateMultiplayerPoolCache error: {ex.Message}");
             }
@@ -218,9 +218,6 @@ namespace ChaosCarnival.Features
             GameObject loaded = ObjLoader.Load(modelPath, 1f, vanillaShader);
             if (loaded != null)
             {
-                var mf = loaded.GetComponent<MeshFilter>();
-                Vector3 bs = (mf != null && mf.sharedMesh != null) ? mf.sharedMesh.bounds.size : Vector3.one;
-                float maxDim = Mathf.Max(new[] { bs.x, bs.y, bs.z });
                 loaded.transform.localScale = Vector3.one;
 
                 // Hides the inherited healthpack meshes so only the loaded model shows. The

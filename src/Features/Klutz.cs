@@ -46,10 +46,10 @@ namespace ChaosCarnival.Features
             // Host mocks the round's Klutz the instant they break something.
             if (!string.IsNullOrEmpty(Net.State.KlutzName) &&
                 playerName.Equals(Net.State.KlutzName, StringComparison.OrdinalIgnoreCase) &&
-                UnityEngine.Time.time > _tauntCooldown)
+                Time.time > _tauntCooldown)
             {
                 // The 1.5 second window keeps a burst of breaks from flooding chat with taunts.
-                _tauntCooldown = UnityEngine.Time.time + 1.5f;
+                _tauntCooldown = Time.time + 1.5f;
                 Chat("Sorry..");
             }
         }
@@ -144,9 +144,9 @@ namespace ChaosCarnival.Features
             }
 
             // Hide the first-person nose when possessed
-            if (Net.State.PossessedPlayerViewID != -1 && UnityEngine.Camera.main != null)
+            if (Net.State.PossessedPlayerViewID != -1 && Camera.main != null)
             {
-                var ex = UnityEngine.Camera.main.transform.Find("ChaosCarnival.FirstPersonNose");
+                var ex = Camera.main.transform.Find("ChaosCarnival.FirstPersonNose");
                 if (ex != null) UnityEngine.Object.Destroy(ex.gameObject);
                 return;
             }
@@ -154,23 +154,23 @@ namespace ChaosCarnival.Features
             // No klutz assigned → make sure no lingering nose from a previous round.
             if (string.IsNullOrEmpty(target))
             {
-                if (UnityEngine.Camera.main != null)
+                if (Camera.main != null)
                 {
-                    var camExisting = UnityEngine.Camera.main.transform.Find("ChaosCarnival.FirstPersonNose");
+                    var camExisting = Camera.main.transform.Find("ChaosCarnival.FirstPersonNose");
                     if (camExisting != null) UnityEngine.Object.Destroy(camExisting.gameObject);
                 }
                 return;
             }
 
             // If the nose was created but the current LocalPlayer is a different one, remove it.
-            if (PlayerAvatar.instance != null && UnityEngine.Camera.main != null)
+            if (PlayerAvatar.instance != null && Camera.main != null)
             {
                 // The camera nose belongs only to the klutz, so any other local player gets it
                 // removed each frame.
                 string myName = PlayerAvatar.instance.GetField<string>("playerName");
                 if (!string.IsNullOrEmpty(myName) && !myName.Equals(target, StringComparison.OrdinalIgnoreCase))
                 {
-                    var camExisting = UnityEngine.Camera.main.transform.Find("ChaosCarnival.FirstPersonNose");
+                    var camExisting = Camera.main.transform.Find("ChaosCarnival.FirstPersonNose");
                     if (camExisting != null) UnityEngine.Object.Destroy(camExisting.gameObject);
                 }
             }
@@ -276,9 +276,9 @@ namespace ChaosCarnival.Features
             // First-person: attach a small nose to the camera for the local player
             if (avatar == PlayerAvatar.instance && avatar.GetComponent<PhotonView>()?.IsMine == true)
             {
-                if (UnityEngine.Camera.main != null)
+                if (Camera.main != null)
                 {
-                    var cam = UnityEngine.Camera.main.transform;
+                    var cam = Camera.main.transform;
                     const string camNoseName = "ChaosCarnival.FirstPersonNose";
                     var camExisting = cam.Find(camNoseName);
                     if (camExisting == null)
@@ -314,7 +314,7 @@ namespace ChaosCarnival.Features
             float scale = Plugin.CfgNoseScale.Value;
             if (Mathf.Approximately(scale, 1f)) return;
 
-            _scaleRetryTimer -= UnityEngine.Time.deltaTime;
+            _scaleRetryTimer -= Time.deltaTime;
             if (_scaleRetryTimer > 0f) return;
             _scaleRetryTimer = 0.5f;
 
@@ -373,7 +373,7 @@ namespace ChaosCarnival.Features
 
             try
             {
-                foreach (var obj in UnityEngine.Resources.FindObjectsOfTypeAll<Cosmetic>())
+                foreach (var obj in Resources.FindObjectsOfTypeAll<Cosmetic>())
                 {
                     if (obj == null || string.IsNullOrEmpty(obj.name)) continue;
                     string n = obj.name.ToLowerInvariant();

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
@@ -76,7 +77,7 @@ namespace ChaosCarnival.Features
             }
 
             bool inHaulList = false;
-            var hauled = RoundDirector.instance ? RoundDirector.instance.GetField<System.Collections.Generic.List<GameObject>>("dollarHaulList") : null;
+            var hauled = RoundDirector.instance ? RoundDirector.instance.GetField<List<GameObject>>("dollarHaulList") : null;
             if (hauled != null) inHaulList = hauled.Contains(go);
 
             bool extractionDone = false;
@@ -127,7 +128,7 @@ namespace ChaosCarnival.Features
             if (go == null) return;
 
             bool inHaulList = false;
-            var hauled = RoundDirector.instance ? RoundDirector.instance.GetField<System.Collections.Generic.List<GameObject>>("dollarHaulList") : null;
+            var hauled = RoundDirector.instance ? RoundDirector.instance.GetField<List<GameObject>>("dollarHaulList") : null;
             if (hauled != null) inHaulList = hauled.Contains(go);
             if (!inHaulList) return;
 

@@ -159,8 +159,6 @@ namespace ChaosCarnival.Features
             if (s.MeltdownViewID == -1 || s.MeltdownLocked || obj == null) return;
             PhotonView pv = obj.GetComponent<PhotonView>();
             if (pv == null || pv.ViewID != s.MeltdownViewID) return;
-            PlayerAvatar avatar = grabber != null ? grabber.playerAvatar : null;
-            string who = avatar != null ? Fx.GetField<string>(avatar, "playerName") : "Someone";
             // Locking freezes MeltdownValue at whatever the last decay tick set it to.
             LockActive();
         }
