@@ -332,15 +332,15 @@ namespace ChaosCarnival
             try
             {
                 var arr = (object[])payload;
-                string p = Convert.ToString(arr[0]);
-                string v = Convert.ToString(arr[1]);
-                string k = Convert.ToString(arr[2]);
-                int n = Convert.ToInt32(arr[3]);
-                bool b = Convert.ToBoolean(arr[4]);
+                string player = Convert.ToString(arr[0]);
+                string version = Convert.ToString(arr[1]);
+                string klutz = Convert.ToString(arr[2]);
+                int portals = Convert.ToInt32(arr[3]);
+                bool prefabsLoaded = Convert.ToBoolean(arr[4]);
 
                 // Broadcast is host-only, so clients receive the ack and log it but do not display
                 // it. The host shows one line for each responder, its own included.
-                string status = $"💚 [VIBE CHECK PASS] {p} (v{v}) | Klutz: {k} | Portals: {n} | Prefabs: {(b ? "OK" : "MISSING")}";
+                string status = $"💚 [VIBE CHECK PASS] {player} (v{version}) | Klutz: {klutz} | Portals: {portals} | Prefabs: {(prefabsLoaded ? "OK" : "MISSING")}";
                 Plugin.Log.LogInfo($"[VibeCheck] {status}");
                 Broadcast(status, 6.0f);
             }

@@ -118,8 +118,8 @@ namespace ChaosCarnival
                 // do not create a feedback loop
                 if (Plugin.Enabled && ___physGrabObject != null && Net.State.PossessedPlayerViewID != -1)
                 {
-                    var pocv = ___physGrabObject.GetComponent<PhotonView>();
-                    if (pocv != null && pocv.ViewID == Net.State.CursedViewID) return true;
+                    var view = ___physGrabObject.GetComponent<PhotonView>();
+                    if (view != null && view.ViewID == Net.State.CursedViewID) return true;
                 }
 
                 // Zero or negative loss is not a break worth blaming.

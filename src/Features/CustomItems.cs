@@ -189,16 +189,16 @@ namespace ChaosCarnival.Features
 
             // The prefab copy survives scene loads and stays inactive, so it serves only as a
             // spawn source and never appears in the scene itself.
-            var rodPrefab = UnityEngine.Object.Instantiate(template.prefab.Prefab);
-            rodPrefab.name = "Item Jumper Cables";
-            UnityEngine.Object.DontDestroyOnLoad(rodPrefab);
-            rodPrefab.SetActive(false);
+            var prefab = UnityEngine.Object.Instantiate(template.prefab.Prefab);
+            prefab.name = "Item Jumper Cables";
+            UnityEngine.Object.DontDestroyOnLoad(prefab);
+            prefab.SetActive(false);
 
-            ItemAttributes attrs = rodPrefab.GetComponent<ItemAttributes>();
+            ItemAttributes attrs = prefab.GetComponent<ItemAttributes>();
             if (attrs == null)
             {
                 Plugin.Log.LogError("[CustomItems] Cloned prefab has no ItemAttributes; aborting.");
-                UnityEngine.Object.Destroy(rodPrefab);
+                UnityEngine.Object.Destroy(prefab);
                 return;
             }
 
@@ -222,8 +222,8 @@ namespace ChaosCarnival.Features
 
                 // Hides the inherited healthpack meshes so only the loaded model shows. The
                 // template renderers stay on the object.
-                foreach (var r in rodPrefab.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
-                loaded.transform.SetParent(rodPrefab.transform, false);
+                foreach (var r in prefab.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
+                loaded.transform.SetParent(prefab.transform, false);
                 // Lifts the model 0.14 units above the prefab origin.
                 loaded.transform.localPosition = new Vector3(0f, 0.14f, 0f);
                 loaded.transform.localRotation = Quaternion.identity;
@@ -248,21 +248,21 @@ namespace ChaosCarnival.Features
 
                 // The loaded model can be larger than the healthpack's collider, so the collider
                 // is widened to at least 0.6 units per axis to keep it grabbable.
-                ExpandGrabCollider(rodPrefab, new Vector3(0.6f, 0.6f, 0.6f));
+                ExpandGrabCollider(prefab, new Vector3(0.6f, 0.6f, 0.6f));
                 // Puts the newly parented model children on the prefab's own layer.
-                SetLayerRecursively(rodPrefab, rodPrefab.layer);
+                SetLayerRecursively(prefab, prefab.layer);
             }
             else
             {
                 // When the model cannot be loaded, the item keeps the healthpack mesh and is only
                 // recoloured.
-                Tint(rodPrefab, new Color(0.9f, 0.15f, 0.15f));
+                Tint(prefab, new Color(0.9f, 0.15f, 0.15f));
             }
 
             var reg = Items.RegisterItem(attrs);
             // Stored even when RegisterItem returns null, so a failed registration is not retried.
             _jumperItem = clone;
-            _jumperPrefab = rodPrefab;
+            _jumperPrefab = prefab;
 
             if (reg != null) Plugin.Log.LogInfo("[CustomItems] Registered \"Jumper Cables\".");
             else Plugin.Log.LogWarning("[CustomItems] RegisterItem returned null for \"Jumper Cables\".");
@@ -277,23 +277,23 @@ namespace ChaosCarnival.Features
         {
             try
             {
-                var bws = itemObj.GetComponentsInChildren<BoxCollider>(true);
-                if (bws != null && bws.Length > 0)
+                var colliders = itemObj.GetComponentsInChildren<BoxCollider>(true);
+                if (colliders != null && colliders.Length > 0)
                 {
-                    foreach (var bw in bws)
+                    foreach (var collider in colliders)
                     {
-                        if (bw != null)
+                        if (collider != null)
                         {
                             // Only grow it, never shrink below original
-                            bw.size = Vector3.Max(bw.size, size);
+                            collider.size = Vector3.Max(collider.size, size);
                         }
                     }
                 }
                 else
                 {
-                    var cldr = itemObj.AddComponent<BoxCollider>();
-                    cldr.size = size;
-                    cldr.center = new Vector3(0f, 0.15f, 0f);
+                    var added = itemObj.AddComponent<BoxCollider>();
+                    added.size = size;
+                    added.center = new Vector3(0f, 0.15f, 0f);
                 }
             }
             catch { /* optional */ }

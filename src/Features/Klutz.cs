@@ -125,10 +125,10 @@ namespace ChaosCarnival.Features
             {
                 // Test mode makes the local player the klutz so a single-player test still shows
                 // the nose.
-                string me0 = PlayerAvatar.instance.GetField<string>("playerName");
-                if (!string.IsNullOrEmpty(me0))
+                string localName = PlayerAvatar.instance.GetField<string>("playerName");
+                if (!string.IsNullOrEmpty(localName))
                 {
-                    Net.State.KlutzName = me0;
+                    Net.State.KlutzName = localName;
                     Net.MarkDirty();
                 }
             }

@@ -200,11 +200,11 @@ namespace ChaosCarnival.Features
             var go = Net.FindViewObject(st.LotteryViewID);
             if (go == null || SoundBank.Carnival.Count == 0) return;
 
-            var pog = go.GetComponent<PhysGrabObject>();
-            if (pog == null) return;
+            var grabObject = go.GetComponent<PhysGrabObject>();
+            if (grabObject == null) return;
 
-            bool grabbed = (pog.playerGrabbing != null && pog.playerGrabbing.Count > 0) ||
-                           pog.GetField<bool>("grabbed");
+            bool grabbed = (grabObject.playerGrabbing != null && grabObject.playerGrabbing.Count > 0) ||
+                           grabObject.GetField<bool>("grabbed");
             if (!grabbed) return;
 
             _musicForID = st.LotteryViewID;

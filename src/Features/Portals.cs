@@ -420,7 +420,7 @@ namespace ChaosCarnival.Features
             }
         }
 
-        private static void DoTeleport(PlayerAvatar instance, Vector3 fromPos, Vector3 destPos, Vector3 destDir)
+        private static void DoTeleport(PlayerAvatar avatar, Vector3 fromPos, Vector3 destPos, Vector3 destDir)
         {
             // Place the player one metre in front of the destination portal, feet on the floor.
             Vector3 landing = destPos + destDir * 1.0f;
@@ -473,12 +473,12 @@ namespace ChaosCarnival.Features
                     pc.transform.position = landing;
                     pc.transform.rotation = lookRot;
                 }
-                instance.transform.position = landing;
-                instance.transform.rotation = lookRot;
+                avatar.transform.position = landing;
+                avatar.transform.rotation = lookRot;
 
                 // Reset camera to face the exit direction.
-                Fx.SetField(instance, "clientRotation", lookRot);
-                Fx.SetField(instance, "clientRotationCurrent", lookRot);
+                Fx.SetField(avatar, "clientRotation", lookRot);
+                Fx.SetField(avatar, "clientRotationCurrent", lookRot);
                 if (CameraAim.Instance != null)
                 {
                     Fx.SetField(CameraAim.Instance, "aimHorizontal", yaw);
@@ -493,7 +493,7 @@ namespace ChaosCarnival.Features
                 // where it was grabbed and would snap it to the entry. Move
                 // the grabbed rigidbody AND the grab point transforms to the
                 // landing spot, then pop the held item posture into the room.
-                PhysGrabber grabber = Fx.GetField<PhysGrabber>(instance, "physGrabber");
+                PhysGrabber grabber = Fx.GetField<PhysGrabber>(avatar, "physGrabber");
                 if (grabber != null)
                 {
                     // The held item goes 1.2 m ahead and 0.3 m above the landing spot, in the same
@@ -513,10 +513,10 @@ namespace ChaosCarnival.Features
                     // the item back to the old side.
                     Fx.SetField(grabber, "physGrabPointPosition", heldPos);
                     Fx.SetField(grabber, "physGrabPointPullerPosition", heldPos);
-                    Transform gp = Fx.GetField<Transform>(grabber, "physGrabPoint");
-                    if (gp != null) gp.position = heldPos;
-                    Transform gp2 = Fx.GetField<Transform>(grabber, "physGrabPointPuller");
-                    if (gp2 != null) gp2.position = heldPos;
+                    Transform grabPoint = Fx.GetField<Transform>(grabber, "physGrabPoint");
+                    if (grabPoint != null) grabPoint.position = heldPos;
+                    Transform grabPointPuller = Fx.GetField<Transform>(grabber, "physGrabPointPuller");
+                    if (grabPointPuller != null) grabPointPuller.position = heldPos;
                 }
 
                 // The cooldown is set on both success and failure, so a throwing teleport is not

@@ -40,7 +40,7 @@ namespace ChaosCarnival.Features
 
             try
             {
-                PhotonView wpv = who.GetComponent<PhotonView>();
+                PhotonView holderView = who.GetComponent<PhotonView>();
                 string name = Fx.GetField<string>(who, "playerName") ?? "Someone";
                 // A pack used while another buff runs first takes back the wings that buff granted,
                 // since only one holder's grant is remembered.
@@ -69,7 +69,7 @@ namespace ChaosCarnival.Features
 
                 // A holder with no PhotonView gets -1, which matches no avatar, so no client will
                 // show the aura or apply effects for that activation.
-                Net.State.PowerUpViewID = wpv != null ? wpv.ViewID : -1;
+                Net.State.PowerUpViewID = holderView != null ? holderView.ViewID : -1;
                 Net.State.PowerUpPhase = 1;
                 Net.MarkDirty();
                 _timer = BuffSeconds;
@@ -85,9 +85,9 @@ namespace ChaosCarnival.Features
                     if (sm != null) sm.ItemRemove(inst);
                 }
                 Fx.SetField(pack, "used", true);
-                PhotonView pPV = pack.GetComponent<PhotonView>();
-                if (SemiFunc.IsMultiplayer() && pPV != null)
-                    pPV.RPC("UsedRPC", RpcTarget.All);
+                PhotonView packView = pack.GetComponent<PhotonView>();
+                if (SemiFunc.IsMultiplayer() && packView != null)
+                    packView.RPC("UsedRPC", RpcTarget.All);
                 tog.ToggleDisable(true);
             }
             catch (Exception e)
@@ -168,10 +168,10 @@ namespace ChaosCarnival.Features
             if (s.PowerUpPhase == 0) return;
             PlayerAvatar me = PlayerAvatar.instance;
             if (me == null) return;
-            PhotonView wpv = me.GetComponent<PhotonView>();
+            PhotonView myView = me.GetComponent<PhotonView>();
             // Stamina and jump values are local to the controlling client, so they are only forced
             // on the machine whose avatar matches the stored view ID.
-            if (wpv == null || wpv.ViewID != s.PowerUpViewID) return;
+            if (myView == null || myView.ViewID != s.PowerUpViewID) return;
             PlayerController pc = PlayerController.instance;
             if (pc == null) return;
 

@@ -140,9 +140,9 @@ namespace ChaosCarnival.Features
                 // (WE-2). Hardcoding an internal Assets asset path made this silently dead on
                 // any install that didn't resolve it; the registry always has entries.
                 PrefabRef chosenPrefab = null;
-                foreach (var vr in REPOLib.Modules.Valuables.AllValuables)
+                foreach (var valuable in REPOLib.Modules.Valuables.AllValuables)
                 {
-                    if (vr != null && vr.Prefab != null) { chosenPrefab = vr; break; }
+                    if (valuable != null && valuable.Prefab != null) { chosenPrefab = valuable; break; }
                 }
                 // If the registry has no usable prefab, the timer stays parked and this round gets
                 // no token.

@@ -117,8 +117,8 @@ namespace ChaosCarnival.Features
             if (!On) return true;
             try
             {
-                PhotonView tPv = health.GetComponent<PhotonView>();
-                if (tPv != null && SemiFunc.IsMultiplayer() && !tPv.IsMine) return true;
+                PhotonView view = health.GetComponent<PhotonView>();
+                if (view != null && SemiFunc.IsMultiplayer() && !view.IsMine) return true;
                 
                 PlayerAvatar pa = Fx.GetField<PlayerAvatar>(health, "playerAvatar");
                 if (pa == null) return true;
