@@ -5,8 +5,8 @@ namespace ChaosCarnival
     // Shared state for the carnival, packed into an object array for transfer.
     public class CarnivalState
     {
-        public int CursedViewID = -1;          // map cursed shoes cart (-1 = none)
-        public int CursedHolderViewID = -1;    // player currently holding the shoes
+        public int CursedViewID = -1;          // the cursed valuable (-1 = none)
+        public int CursedHolderViewID = -1;    // player currently holding the cursed valuable
         public int[] GoblinViewIDs = Array.Empty<int>();
         public string KlutzName = "";
         public int LotteryViewID = -1;
@@ -15,7 +15,7 @@ namespace ChaosCarnival
         public int MeltdownViewID = -1;
         public float MeltdownValue = 0f;
         public bool MeltdownLocked = false;
-        public int CurseType = 0;              // rotating map curse (0 = none)
+        public int CurseType = 0;              // the cursed valuable's CurseKind
         public int[] InfectedViewIDs = Array.Empty<int>();
         public string[] TallyNames = Array.Empty<string>();
         public float[] TallyDamage = Array.Empty<float>();
@@ -23,12 +23,12 @@ namespace ChaosCarnival
         public bool BlackoutActive = false;    // storm blackout event currently running
         public float[] PortalExit = Array.Empty<float>();  // roaming jester-hat exit portal pos
         public float[] PortalEntry = Array.Empty<float>(); // roaming jester-hat entry portal pos
-        public int PowerUpViewID = -1;          // hidden power-up ball (-1 = none)
-        public int PowerUpPhase = 0;            // 0 none, 1 on cart, 2 in play
+        public int PowerUpViewID = -1;          // player riding the power-up (-1 = none)
+        public int PowerUpPhase = 0;            // 0 none, 1 buff, 2 penalty
         public int TokenViewID = -1;            // wheel token ball (-1 = none)
-        public int PossessedPlayerViewID = -1;  // Jester Witch possession target (-1 = none)
-        public int RouletteOutbreak = 0;        // 0 none, 1 roaming, 2 fixed at faire
-        public float[] PortalData = Array.Empty<float>();  // one portal endpoint [x,y,z]
+        public int PossessedPlayerViewID = -1;  // possessed player (-1 = none)
+        public int RouletteOutbreak = 0;        // 0 none, 1 bubble guts, 2 jitter
+        public float[] PortalData = Array.Empty<float>();  // one record per gun: id, flags, exit and entry pos/dir
         public int DoppelgangerViewID = -1;     // Mirror Jester entity (-1 = none)
         public string StolenIdentityName = "";  // name of the player whose skin was stolen
         public int DoppelgangerTargetViewID = -1; // view ID of target player

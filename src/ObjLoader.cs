@@ -149,7 +149,7 @@ namespace ChaosCarnival
                                 // Fan-triangulate n-gons (quads etc.), mapping corners through the dedupe map.
                                 int first = Corner(parts[1]);
                                 // This is a fan from the first corner. A quad a,b,c,d becomes the
-                                // triangles (a,d? no) (a,c,b) and (a,d,c) after the reversal. A
+                                // triangles (a,c,b) and (a,d,c) after the reversal. A
                                 // face with fewer than three corners adds nothing.
                                 for (int i = 2; i < parts.Length - 1; i++)
                                 {

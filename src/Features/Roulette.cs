@@ -7,10 +7,10 @@ using UnityEngine;
 namespace ChaosCarnival.Features
 {
     /// <summary>
-    /// Feature 4 — The Barker's Roulette. A living chaos machine. A token spawns in the
+    /// The Barker's Roulette. A living chaos machine. A token spawns in the
     /// level, the crew grabs it, and when the haul is banked the wheel SPINS — a network-
-    /// synced 8.5 second suspense — then resolves into one of WEEK 18's nastiest surprises.
-    /// Also hosts the WEEK 59-inspired outbreaks and the carnival sacrifice.
+    /// synced 8.5 second suspense — then resolves into one of its nastiest surprises.
+    /// Also hosts the outbreaks and the carnival sacrifice.
     /// Host owns ALL randomness and all world changes; everything else is presentation.
     /// </summary>
     public static class Roulette
@@ -82,7 +82,7 @@ namespace ChaosCarnival.Features
             PhotonView objView = obj.GetComponent<PhotonView>();
             if (objView == null || objView.ViewID != Net.State.TokenViewID) return;
 
-            // WE-5: wake the rigidbody so a kinematic token behaves as a normal tradeable.
+            // Wake the rigidbody so a kinematic token behaves as a normal tradeable.
             Rigidbody rb = obj.GetComponent<Rigidbody>() ?? obj.GetComponentInChildren<Rigidbody>();
             // The token is spawned kinematic. The first grab makes it physical so it can be
             // carried and thrown like other loot.
@@ -136,8 +136,8 @@ namespace ChaosCarnival.Features
                 // after 2 seconds.
                 if (local == null) { _tokenSpawnTimer = 2f; return; }
 
-                // Pick a real spawnable valuable from REPOLib's internal valuable registry
-                // (WE-2). Hardcoding an internal Assets asset path made this silently dead on
+                // Pick a real spawnable valuable from REPOLib's internal valuable registry.
+                // Hardcoding an internal Assets asset path made this silently dead on
                 // any install that didn't resolve it; the registry always has entries.
                 PrefabRef chosenPrefab = null;
                 foreach (var valuable in REPOLib.Modules.Valuables.AllValuables)
@@ -169,7 +169,7 @@ namespace ChaosCarnival.Features
                 PhotonView pv = spawned.GetComponent<PhotonView>();
                 if (vObj != null && pv != null)
                 {
-                    // WE-5: kinematic so fling packets can't move it off-pos and then get replayed.
+                    // Kinematic so fling packets can't move it off-pos and then get replayed.
                     Rigidbody rb = spawned.GetComponent<Rigidbody>() ?? spawned.GetComponentInChildren<Rigidbody>();
                     if (rb != null)
                     {
@@ -344,9 +344,8 @@ namespace ChaosCarnival.Features
 
         private static void AdjustHaul(float mult, string message)
         {
-            // DELTA-based, never a full re-set (WE-7): at spin time some items are
-            // already banked into the bank-owned haul, and the words "re-set each
-            // item" papered over the fact that we were guessing what the server held.
+            // DELTA-based, never a full re-set: at spin time some items are
+            // already banked into the bank-owned haul.
             int delta = Mathf.RoundToInt(_pendingHaulValue * (mult - 1f));
             if (RoundDirector.instance != null && delta != 0)
             {
@@ -531,7 +530,7 @@ namespace ChaosCarnival.Features
             );
         }
 
-        // ---------------------------------------------------------- WEEK 59 outbreaks (v1.0.27)
+        // ---------------------------------------------------------- outbreaks
         private static float _outbreakFartTimer;   // client: seconds until next distorted SFX
         private static float _outbreakJitterTimer; // client: seconds until next random nudge
         private static float _outbreakHostTimer;   // host: remaining shift time on the outbreak
