@@ -44,9 +44,7 @@ namespace ChaosCarnival.Features
                 string name = Fx.GetField<string>(who, "playerName") ?? "Someone";
                 // A pack used while another buff runs first takes back the wings that buff granted,
                 // since only one holder's grant is remembered.
-                if (_appliedWingsDelta != 0 && PunManager.instance != null && !string.IsNullOrEmpty(_steamID))
-                    PunManager.instance.UpgradePlayerTumbleWings(_steamID, -_appliedWingsDelta);
-                _appliedWingsDelta = 0;
+                RevertWings();
                 // PunManager's per-player level API is keyed by steamID, not name.
                 _steamID = Fx.GetField<string>(who, "steamID") ?? "";
 
@@ -114,12 +112,7 @@ namespace ChaosCarnival.Features
             if (Net.State.PowerUpPhase == 1)
             {
                 // Buff over -> penalty drain.
-                // Revert exactly what was granted.
-                if (_appliedWingsDelta != 0 && PunManager.instance != null && !string.IsNullOrEmpty(_steamID))
-                    PunManager.instance.UpgradePlayerTumbleWings(_steamID, -_appliedWingsDelta);
-                // This is cleared even when no revert ran, so a later activation starts from a
-                // zero delta.
-                _appliedWingsDelta = 0;
+                RevertWings();
                 Net.State.PowerUpPhase = 2;
                 Net.MarkDirty();
                 _timer = PenaltySeconds;
@@ -134,6 +127,16 @@ namespace ChaosCarnival.Features
                 Net.MarkDirty();
                 Chat("[Power-Up] Penalty over. Stamina recovering.");
             }
+        }
+
+        // Revert exactly what was granted.
+        private static void RevertWings()
+        {
+            if (_appliedWingsDelta != 0 && PunManager.instance != null && !string.IsNullOrEmpty(_steamID))
+                PunManager.instance.UpgradePlayerTumbleWings(_steamID, -_appliedWingsDelta);
+            // This is cleared even when no revert ran, so a later activation starts from a
+            // zero delta.
+            _appliedWingsDelta = 0;
         }
 
         private static void SpawnRandomWeapon(Vector3 pos)
